@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Security.Cryptography;
 using System.Threading;
-using nsLogP;
 
 namespace nsSvcMHttp
 {
@@ -458,6 +457,42 @@ namespace nsSvcMHttp
 			}
 			bolReth = true;
 			return bolReth;
+		}
+
+
+		/// <summary>
+		/// 　命令メールの送信者にサーバの URL を返信します。
+		/// 　全て送信できれば true を返します。
+		/// </summary>
+		private bool SendIpAddrInf(MailDataCage[] arMailDatas , ArrayList arrDelNoList)
+		{
+			string		strPort = "8080";
+			using(IniInfo		pIni = new IniInfo())
+			{
+				pIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT , ref strPort);
+			}
+			string		strUrl = "http://" + GetSvrIp() + ":" + strPort + "/";
+			for(int i = 0 ; i < arrDelNoList.Count ; i++)
+			{
+				MailDataCage	pMailData = arMailDatas[(int)arrDelNoList[i]];
+				using(MailSend		pMailSend = new MailSend())
+				{
+					pMailSend.m_s = pMailSend.CreateMailSendSocket();
+					if(pMailSend.m_s == null)
+					{
+						m_pLogP.LogWithDate("MailReactor::SendIpAddrInf : SMTP サーバに接続できません。");
+						return false;
+					}
+					pMailSend.m_strarRcptTo = new string[] { pMailData.m_strSender.Trim() };
+					pMailSend.m_strSubject = "Re: " + pMailData.m_strSubject.Trim();
+					pMailSend.m_strData = strUrl;
+					if(pMailSend.SendMail() == false)
+					{
+						return false;
+					}
+				}
+			}
+			return true;
 		}
 
 

@@ -43,7 +43,7 @@ namespace nsSvcMHttp
 
 			binArray = binSrc;
 
-			if (strPath[strPath.Length - 1] == '\\')
+			if (strPath[strPath.Length - 1] == Path.DirectorySeparatorChar)
 			{
 				if (Path.GetPathRoot(strPath) != strPath)
 					strPath = strPath.Substring(0, strPath.Length - 1);
@@ -201,9 +201,9 @@ namespace nsSvcMHttp
 			// ********************************* //
 			// *********** ﾌｧｲﾙ名指定に対応 ****** //
 			// ********************************* //
-			if (strToPath[i] != '\\')
+			if (strToPath[i] != Path.DirectorySeparatorChar)
 			{
-				iTmp = strToPath.LastIndexOf("\\", i);
+				iTmp = strToPath.LastIndexOf(Path.DirectorySeparatorChar, i);
 				if (iTmp != i)
 					i = iTmp;
 				else
@@ -228,7 +228,7 @@ namespace nsSvcMHttp
 				while (true)
 				{
 
-					iWk = strRvPath.IndexOf("\\", iTmp);
+					iWk = strRvPath.IndexOf(Path.DirectorySeparatorChar, iTmp);
 					if (iWk < 0)
 						break;
 					strPath += "../";
@@ -243,7 +243,7 @@ namespace nsSvcMHttp
 			if (strToPath.Length > i)
 				strPath += strToPath.Substring(i);	// 相対パスが存在すれば付加する
 
-			strPath = strPath.Replace('\\', '/');
+			strPath = strPath.Replace(Path.DirectorySeparatorChar, '/');
 			if (strPath.Length >0)
 			{
 				if (strPath[0] != '/')

@@ -1,6 +1,5 @@
 using System;
 using System.ServiceProcess;
-using nsLogP;
 
 namespace nsSvcMHttp
 {
@@ -14,7 +13,7 @@ namespace nsSvcMHttp
 			bool	bolDispose = false;
 			try
 			{
-				ServiceName				= "MT Service テスト";
+				ServiceName				= "MT Service テストですよ";
 				CanStop					= true;
 				CanPauseAndContinue		= false;
 				AutoLog					= false;

@@ -46,7 +46,7 @@ namespace nsSvcMHttp
 			if (cIniInfo != null)
 				cIniInfo.Dispose();
 
-			strPath = strPath + "\\";
+			strPath = strPath + Path.DirectorySeparatorChar;
 
 			// ********************************* //
 			// ******* ﾌｧｲﾙ名の取得と作成 ******* //

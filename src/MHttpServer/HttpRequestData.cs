@@ -168,7 +168,7 @@ namespace nsSvcMHttp
 			blRet = false;
 			if ( m_srtAttr != null )
 			{
-				str = "Connection: ";
+				str = "Connection:";
 				if ( m_srtAttr.ContainsKey(str) == true )
 				{
 					strData = (String)m_srtAttr[str];

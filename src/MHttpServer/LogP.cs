@@ -99,7 +99,7 @@ namespace nsSvcMHttp
             strMsg = null;
             self = Assembly.GetEntryAssembly();
             strFileName = self.Location;
-            strFileName = strFileName.Substring(0, strFileName.LastIndexOf("\\") + 1);
+            strFileName = strFileName.Substring(0, strFileName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             strFileName = strFileName + strLogFileName;
 
             if (m_srtFileList == null)
@@ -256,7 +256,7 @@ namespace nsSvcMHttp
             self = Assembly.GetEntryAssembly();
             strCurrentPath = self.Location;
             int		nLastSlashPos;
-            nLastSlashPos = strCurrentPath.LastIndexOf("\\");
+            nLastSlashPos = strCurrentPath.LastIndexOf(Path.DirectorySeparatorChar);
             strCurrentPath = strCurrentPath.Substring(0, nLastSlashPos + 1);
 
             nDate = DateTime.Now.Year;

@@ -386,6 +386,7 @@ namespace nsSvcMHttp
             this.chkHttp2_Deny.TabIndex = 3;
             this.chkHttp2_Deny.Text = "指定ドメイン/IPのみアクセスを許可";
             this.chkHttp2_Deny.UseVisualStyleBackColor = true;
+            this.chkHttp2_Deny.CheckedChanged += new System.EventHandler(this.SetModified);
             // 
             // lblHttp2_Acl1
             // 
@@ -428,6 +429,7 @@ namespace nsSvcMHttp
             this.chkMailCmd_NttActive.TabIndex = 2;
             this.chkMailCmd_NttActive.Text = "NTT レンタルモデム NV3に問合せしてグローバルIPを取得する";
             this.chkMailCmd_NttActive.UseVisualStyleBackColor = true;
+            this.chkMailCmd_NttActive.CheckedChanged += new System.EventHandler(this.SetModified);
             // 
             // grbMailCmd_ntt
             // 
@@ -601,6 +603,7 @@ namespace nsSvcMHttp
             this.cmdHttp2_Up.TabIndex = 5;
             this.cmdHttp2_Up.Text = "上へ";
             this.cmdHttp2_Up.UseVisualStyleBackColor = true;
+            this.cmdHttp2_Up.Click += new System.EventHandler(this.cmdHttp2_Up_Click);
             // 
             // cmdHttp2_Down
             // 
@@ -610,6 +613,7 @@ namespace nsSvcMHttp
             this.cmdHttp2_Down.TabIndex = 6;
             this.cmdHttp2_Down.Text = "下へ";
             this.cmdHttp2_Down.UseVisualStyleBackColor = true;
+            this.cmdHttp2_Down.Click += new System.EventHandler(this.cmdHttp2_Down_Click);
             // 
             // cmdHttp2_New
             // 
@@ -619,6 +623,7 @@ namespace nsSvcMHttp
             this.cmdHttp2_New.TabIndex = 7;
             this.cmdHttp2_New.Text = "新規";
             this.cmdHttp2_New.UseVisualStyleBackColor = true;
+            this.cmdHttp2_New.Click += new System.EventHandler(this.cmdHttp2_New_Click);
             // 
             // cmdHttp2_Del
             // 
@@ -628,6 +633,7 @@ namespace nsSvcMHttp
             this.cmdHttp2_Del.TabIndex = 8;
             this.cmdHttp2_Del.Text = "削除";
             this.cmdHttp2_Del.UseVisualStyleBackColor = true;
+            this.cmdHttp2_Del.Click += new System.EventHandler(this.cmdHttp2_Del_Click);
             // 
             // frmSetup
             // 
@@ -935,6 +941,18 @@ namespace nsSvcMHttp
             if (blRet)
                 txtHttp1_Port.Text = (string)strIni.Clone();
             strIni = null;
+            blRet = objIni.ReadIni(7, ref strIni);
+            chkMailCmd_NttActive.Checked = (blRet && strIni.ToLower() == "true");
+            strIni = null;
+
+            // tabStart: 現在の設定
+            lvwStart_Config.Clear();
+            lvwStart_Config.View = View.Details;
+            lvwStart_Config.Columns.Add("項目", 130);
+            lvwStart_Config.Columns.Add("設定値", 250);
+            lvwStart_Config.Items.Add(new ListViewItem(new string[] { "html ファイルの場所", txtHttp1_Dir.Text }));
+            lvwStart_Config.Items.Add(new ListViewItem(new string[] { "最初に表示するファイル", txtHttp1_DefaultFile.Text }));
+            lvwStart_Config.Items.Add(new ListViewItem(new string[] { "ポート番号", txtHttp1_Port.Text }));
 
             // tabHttp2
             httpSecure httpSecinf = new httpSecure();
@@ -1190,6 +1208,141 @@ namespace nsSvcMHttp
             }
             lvwHttp2_Acl.Items[nIndex].Text = strMode;
             lvwHttp2_Acl.Items[nIndex].SubItems[1].Text = strIpOrDomain;
+            SetModified(null, null);
+        }
+
+        private void SetModified(object sender, System.EventArgs e)
+        {
+            m_blModified = true;
+            RefreshControlStatus();
+        }
+
+        private void cmdHttp2_New_Click(object sender, System.EventArgs e)
+        {
+            //  新しい項目を追加し、編集画面を開く
+            ListViewItem objLvw = lvwHttp2_Acl.Items.Add(new ListViewItem(new string[] { "－－－", "" }));
+            lvwHttp2_Acl.SelectedIndices.Clear();
+            objLvw.Selected = true;
+            SetModified(null, null);
+            lvwHttp2_Acl_Click(null, null);
+        }
+
+        private void cmdHttp2_Del_Click(object sender, System.EventArgs e)
+        {
+            if (lvwHttp2_Acl.SelectedIndices.Count < 1)
+                return;
+            lvwHttp2_Acl.Items.RemoveAt(lvwHttp2_Acl.SelectedIndices[0]);
+            SetModified(null, null);
+        }
+
+        private void cmdHttp2_Up_Click(object sender, System.EventArgs e)
+        {
+            MovelvwHttp2_Acl(-1);
+        }
+
+        private void cmdHttp2_Down_Click(object sender, System.EventArgs e)
+        {
+            MovelvwHttp2_Acl(1);
+        }
+
+        //  選択項目を上下に移動する (先に一致した項目で判定するため順序が意味を持つ)
+        private void MovelvwHttp2_Acl(int nMove)
+        {
+            if (lvwHttp2_Acl.SelectedIndices.Count < 1)
+                return;
+            int nIdx = lvwHttp2_Acl.SelectedIndices[0];
+            if (nIdx + nMove < 0 || nIdx + nMove >= lvwHttp2_Acl.Items.Count)
+                return;
+            ListViewItem objLvw = lvwHttp2_Acl.Items[nIdx];
+            lvwHttp2_Acl.Items.RemoveAt(nIdx);
+            lvwHttp2_Acl.Items.Insert(nIdx + nMove, objLvw);
+            objLvw.Selected = true;
+            SetModified(null, null);
+        }
+
+        private unsafe void UpdateIni()
+        {
+            bool blRestart = false;
+            if (ChkInputData() == false)
+                return;
+            SaveIni(&blRestart);
+            m_blRestart = blRestart;
+
+            //  tabHttp2: アクセス制御 (IpSecure.GetIni が読む形式)
+            StringBuilder strBuf = new StringBuilder();
+            foreach (ListViewItem objLvw in lvwHttp2_Acl.Items)
+            {
+                string strIpOrDomain = objLvw.SubItems[1].Text.Trim();
+                if (strIpOrDomain.Length == 0)
+                    continue;
+                if (strBuf.Length > 0)
+                    strBuf.Append(":");
+                strBuf.Append(strIpOrDomain);
+                if (objLvw.Text == "許可")
+                    strBuf.Append(";permit");
+                else if (objLvw.Text == "禁止")
+                    strBuf.Append(";deny");
+            }
+            IniInfo objIni = new IniInfo();
+            object objMode = chkHttp2_Deny.Checked ? "deny" : "permit";
+            objIni.WriteIni(3, ref objMode);
+            object objDomains = strBuf.ToString();
+            objIni.WriteIni(4, ref objDomains);
+            object objNtt = chkMailCmd_NttActive.Checked ? "true" : "false";
+            objIni.WriteIni(7, ref objNtt);
+            objIni.Dispose();
+            m_blModified = false;
+
+            //  再起動が必要で、サービスが動いていれば再起動する
+            ServiceController service = GetServiceInstance();
+            if (m_blRestart && service != null && service.Status == ServiceControllerStatus.Running)
+            {
+                try
+                {
+                    service.Stop();
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    service.Start();
+                }
+                catch (Exception)
+                {
+                    MessageBox.Show("サービスの再起動に失敗しました。");
+                }
+            }
+            m_blRestart = false;
+            RefreshControlStatus();
+        }
+
+        //  サービスがインストールされていればその ServiceController、無ければ null
+        private ServiceController GetServiceInstance()
+        {
+            try
+            {
+                foreach (ServiceController service in ServiceController.GetServices())
+                {
+                    if (service.ServiceName == MHttpMain.SERVICE_NAME)
+                        return service;
+                }
+            }
+            catch (Exception)
+            {
+            }
+            return null;
+        }
+
+        private void cmdInst_Install_Click(object sender, System.EventArgs e)
+        {
+            string strErr;
+            if (MHttpMain.RegisterService(true, out strErr) == false)
+                MessageBox.Show("サービスのインストールに失敗しました。\r\n" + strErr);
+            RefreshControlStatus();
+        }
+
+        private void cmdInst_Uninst_Click(object sender, System.EventArgs e)
+        {
+            string strErr;
+            if (MHttpMain.RegisterService(false, out strErr) == false)
+                MessageBox.Show("サービスのアンインストールに失敗しました。\r\n" + strErr);
+            RefreshControlStatus();
         }
 
         private void frmSetup_FormClosing(object sender, System.Windows.Forms.FormClosingEventArgs e)

@@ -66,7 +66,7 @@ namespace nsSvcMHttp
             // アイコン生成
             asm = Assembly.GetEntryAssembly();              // 自分情報を取得
                            // xxx.exeですから。。。
-            strIconPath = Path.GetDirectoryName(asm.Location) + "\\MHttp.ico";
+            strIconPath = Path.Combine(Path.GetDirectoryName(asm.Location), "MHttp.ico");
             try
             {
                 m_ntcIcon = new NotifyIcon();

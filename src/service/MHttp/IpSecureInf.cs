@@ -278,6 +278,20 @@ listip;	// ＩＰ情報
 			return bret;
 		}
 
+		// ネットマスクのプレフィックス長 (先頭から連続する 1 のビット数)
+		public int RetNetMask()
+		{
+			int nBits = 0;
+			foreach (byte b in m_byarIpMask)
+			{
+				for (int nBit = 0x80; nBit > 0 && (b & nBit) != 0; nBit >>= 1)
+					nBits++;
+				if (b != 0xFF)
+					break;
+			}
+			return nBits;
+		}
+
 		// このオブジェクトはＩＰ
 		public bool IsHaveIp()
 		{

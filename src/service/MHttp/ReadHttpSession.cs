@@ -511,7 +511,7 @@ namespace nsSvcMHttp
 					{
 						pHttpReq.RequestType = 3; //CGI
 
-						pHttpReq.CGI_Arg = strwk0.Substring(wkp + 3);
+						pHttpReq.CGI_Arg = strwk0.Substring(wkp + ".cgi".Length);
 					}
 				}
 				else if (HttpAttr.ContainsKey("POST "))
