@@ -1,0 +1,103 @@
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace MHttp.Tests
+{
+    // jobs 1-5, through the service started by mono-service
+    public class WebServerTests
+    {
+        [Fact]
+        public void GetServesFilesTheDefaultFileAndNotFound()
+        {
+            using (var svc = new ServiceRun())
+            {
+                File.WriteAllText(Path.Combine(svc.WwwDir, "Top.htm"), "<html>top page</html>");
+                Directory.CreateDirectory(Path.Combine(svc.WwwDir, "sub"));
+                File.WriteAllText(Path.Combine(svc.WwwDir, "sub", "Top.htm"), "<html>sub page</html>");
+                File.WriteAllText(Path.Combine(svc.WwwDir, "note.txt"), "note");
+
+                string strTop = svc.Get("/");
+                Assert.StartsWith("HTTP/1.1 200 OK\r\n", strTop);
+                Assert.EndsWith("\r\n\r\n<html>top page</html>", strTop);
+                Assert.Contains("<html>sub page</html>", svc.Get("/sub/"));
+                Assert.Contains("Content-Type: text/plain", svc.Get("/note.txt?x=1"));
+                Assert.StartsWith("HTTP/1.1 404 Not Found", svc.Get("/missing.htm"));
+            }
+        }
+
+        [Fact]
+        public void ListingWalksFoldersAndItsLinksOpenTheFiles()
+        {
+            using (var svc = new ServiceRun())
+            {
+                string strSub = Directory.CreateDirectory(Path.Combine(svc.WwwDir, "sub dir")).FullName;
+                File.WriteAllText(Path.Combine(svc.WwwDir, "Top.htm"), "top");
+                File.WriteAllText(Path.Combine(strSub, "inner.txt"), "inner file");
+
+                string strTop = svc.Get("/mhttpHP/mttp?=GetFileList");
+                Assert.Contains("charset=Shift_JIS", strTop);
+                Assert.Contains(">Top.htm</a>", strTop);
+                Assert.Contains("name=ShowDir value=\"sub dir\"", strTop);
+
+                string strForm = "CurDir=" + System.Uri.EscapeDataString(svc.WwwDir) + "&ShowDir=sub+dir";
+                string strPage = svc.Post("/mhttpHP/mttp?=GetFileList", "application/x-www-form-urlencoded", Encoding.ASCII.GetBytes(strForm));
+                Assert.Contains(strSub + "<BR>", strPage);
+                int nHref = strPage.IndexOf("<a href=\"") + 9;
+                string strLink = strPage.Substring(nHref, strPage.IndexOf('"', nHref) - nHref);
+                Assert.EndsWith("inner.txt", strLink);
+                Assert.Contains("\r\n\r\ninner file", svc.Get(strLink.Replace(" ", "%20")));
+
+                strForm = "CurDir=" + System.Uri.EscapeDataString(strSub) + "&ShowDir=..";
+                strPage = svc.Post("/mhttpHP/mttp?=GetFileList", "application/x-www-form-urlencoded", Encoding.ASCII.GetBytes(strForm));
+                Assert.Contains(svc.WwwDir + "<BR>", strPage);
+            }
+        }
+
+        [Fact]
+        public void UploadSavesEachFileInTheUploadFolder()
+        {
+            using (var svc = new ServiceRun())
+            {
+                string strBody = "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"up.txt\"\r\n"
+                    + "Content-Type: text/plain\r\n\r\nline one\r\nline two\r\n--XyZ--\r\n";
+                string strPage = svc.Post("/upload", "multipart/form-data; boundary=XyZ", Encoding.ASCII.GetBytes(strBody));
+                Assert.Contains("file upload successed.", strPage);
+                Assert.Equal("line one\r\nline two", File.ReadAllText(Path.Combine(svc.UploadDir, "up.txt")));
+            }
+        }
+
+        [Fact]
+        public void CgiRunsOnlyWhenPermittedByTheIni()
+        {
+            using (var svc = new ServiceRun("ExeFilePermit=true", "ExeFilePermitNamePart=mhttp_"))
+            {
+                foreach (string strName in new[] { "mhttp_echo.cgi", "other.cgi" })
+                {
+                    string strPath = Path.Combine(svc.WwwDir, strName);
+                    File.WriteAllText(strPath, "#!/bin/sh\necho \"args=$1\"\n");
+                    ServiceRun.Run("chmod", "+x " + strPath).WaitForExit();
+                }
+                Assert.Contains("\r\n\r\nargs=a=1\n", svc.Get("/mhttp_echo.cgi?a=1"));
+                Assert.StartsWith("HTTP/1.1 403", svc.Get("/other.cgi?a=1"));
+                Assert.StartsWith("HTTP/1.1 404", svc.Get("/mhttp_none.cgi"));
+                Assert.Contains("CGI  ?a=1", svc.Log());
+
+                svc.SetIni("ExeFilePermit=false");
+                Assert.StartsWith("HTTP/1.1 403", svc.Get("/mhttp_echo.cgi?a=1"));
+            }
+        }
+
+        [Fact]
+        public void AccessControlRefusesSilentlyAndLetsPermittedPrefixIn()
+        {
+            using (var svc = new ServiceRun("HttpAcceptPermitMode=deny", "HttpAcceptDomains=127.0.0.2/31;permit"))
+            {
+                File.WriteAllText(Path.Combine(svc.WwwDir, "Top.htm"), "welcome");
+                Assert.Equal("", svc.Get("/", "127.0.0.1"));
+                Assert.Contains("セキュリティ設定による接続切断  FromIP: 127.0.0.1", svc.Log());
+                Assert.EndsWith("\r\n\r\nwelcome", svc.Get("/", "127.0.0.2"));
+            }
+        }
+    }
+}
