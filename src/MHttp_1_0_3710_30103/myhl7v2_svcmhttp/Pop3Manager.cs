@@ -1101,21 +1101,6 @@ namespace nsSvcMHttp
 						{
 							break;
 						}
-						nLineCnt = nNewLineWk+1;
-						if(byarWk3[nLineCnt] == '\r')
-						{
-							nLineCnt++;
-						}
-						if(byarWk3[nLineCnt]  == (byte)'\n')
-						{
-							nCurPos = nLineCnt + 1;
-							break;
-						} 
-						if((byarWk3[nLineCnt] == (byte)'\r')&&(byarWk3[nLineCnt+1]  == (byte)'\n'))
-						{
-							nCurPos = nLineCnt + 2;
-							break;
-						}
 						nEnterPos = sWk5.IndexOf(": ",nCurPos);
 						if(nEnterPos < 0)
 						{
@@ -1147,6 +1132,21 @@ namespace nsSvcMHttp
 							sWk7 = sWk8;
 						}
 						m_arMailDatas[nMsgNo].m_srtAttr.Add(sWk7,sWk9);
+						nLineCnt = nNewLineWk+1;
+						if(byarWk3[nLineCnt] == '\r')
+						{
+							nLineCnt++;
+						}
+						if(byarWk3[nLineCnt]  == (byte)'\n')
+						{
+							nCurPos = nLineCnt + 1;
+							break;
+						} 
+						if((byarWk3[nLineCnt] == (byte)'\r')&&(byarWk3[nLineCnt+1]  == (byte)'\n'))
+						{
+							nCurPos = nLineCnt + 2;
+							break;
+						}
 						nCurPos = nNewLineWk+1;
 						if(nCurPos >= byarWk3.Length)
 						{
