@@ -39,8 +39,10 @@ namespace MHttp.Tests
             Dir = NewTempDir();
             WwwDir = Directory.CreateDirectory(Path.Combine(Dir, "www")).FullName;
             UploadDir = Directory.CreateDirectory(Path.Combine(Dir, "upload")).FullName;
-            foreach (string strName in new[] { "mhttp.exe", "mhttp.exe.config", "mhttp.ini", "MHttp.ico", "libuser32.so" })
+            foreach (string strName in new[] { "mhttp.exe", "mhttp.exe.config", "MHttp.ico", "libuser32.so" })
                 File.Copy(Path.Combine(BinDir, strName), Path.Combine(Dir, strName));
+            // the shipped ini: the in-process tests change the one in the output folder
+            File.Copy(Path.Combine(StubsDir, "..", "src", "mhttp.ini"), Path.Combine(Dir, "mhttp.ini"));
             Port = FreePort();
             var lstSettings = new List<string> { "HttpTopDir=" + WwwDir, "HttpUploadDir=" + UploadDir, "HttpPort=" + Port };
             lstSettings.AddRange(settings);
