@@ -1,5 +1,8 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace MHttp.Tests
@@ -94,8 +97,20 @@ namespace MHttp.Tests
             using (var svc = new ServiceRun("HttpAcceptPermitMode=deny", "HttpAcceptDomains=127.0.0.2/31;permit"))
             {
                 File.WriteAllText(Path.Combine(svc.WwwDir, "Top.htm"), "welcome");
-                Assert.Equal("", svc.Get("/", "127.0.0.1"));
-                Assert.Contains("セキュリティ設定による接続切断  FromIP: 127.0.0.1", svc.Log());
+                using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    // the refused session is cut at once: no answer, the receive ends long before its timeout
+                    // (closed with the request unread, the server's end may reset rather than close)
+                    s.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 0));
+                    s.ReceiveTimeout = 10000;
+                    s.Connect(IPAddress.Loopback, svc.Port);
+                    s.Send(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+                    int n;
+                    try { n = s.Receive(new byte[1024]); }
+                    catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { n = 0; }
+                    Assert.Equal(0, n);
+                }
+                Assert.Equal(1, Regex.Matches(svc.Log(), "セキュリティ設定による接続切断  FromIP: 127.0.0.4").Count);
                 Assert.EndsWith("\r\n\r\nwelcome", svc.Get("/", "127.0.0.2"));
             }
         }

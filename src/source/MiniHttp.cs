@@ -301,7 +301,7 @@ namespace nsSvcMHttp
 			if ( boolPermit == false )
 			{
 				this.OutLogSecureWarning(( (IPEndPoint)pHttpReq.m_s.RemoteEndPoint).Address.ToString());
-				iRet = boolPermit ? 1 : 0 ;
+				iRet = -1 ;
 			}
 			else
 			{
