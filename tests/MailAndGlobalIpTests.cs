@@ -79,8 +79,9 @@ namespace MHttp.Tests
             using (var udp = new UdpClient())
             {
                 byte[] byarMsg = Encoding.ASCII.GetBytes("<30>Dec 10 10:00:00 router: PPPoE1 get IP:203.0.113.44");
-                udp.Send(byarMsg, byarMsg.Length, new IPEndPoint(IPAddress.Loopback, 514));
-                ServiceRun.WaitFor(() => svc.Ini("SyslogFirstPppIpAddress") == "203.0.113.44", "the syslog IP in the ini");
+                // sent again on each poll: the syslog socket may be bound after the web port answers
+                ServiceRun.WaitFor(() => udp.Send(byarMsg, byarMsg.Length, new IPEndPoint(IPAddress.Loopback, 514)) > 0
+                    && svc.Ini("SyslogFirstPppIpAddress") == "203.0.113.44", "the syslog IP in the ini");
                 Assert.Contains("SyslogD  :FROM 127.0.0.1 DATA: <30>Dec 10 10:00:00 router: PPPoE1 get IP:203.0.113.44", svc.Log());
             }
         }
