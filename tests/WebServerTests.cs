@@ -26,6 +26,9 @@ namespace MHttp.Tests
                 Assert.Contains("<html>sub page</html>", svc.Get("/sub/"));
                 Assert.Contains("Content-Type: text/plain", svc.Get("/note.txt?x=1"));
                 Assert.StartsWith("HTTP/1.1 404 Not Found", svc.Get("/missing.htm"));
+                // a file beside HttpTopDir is not served, even by the listing's ":UpDir" form of ".."
+                File.WriteAllText(Path.Combine(svc.Dir, "outside.txt"), "outside");
+                Assert.StartsWith("HTTP/1.1 404 Not Found", svc.Get("/:UpDir/outside.txt"));
             }
         }
 
@@ -54,6 +57,10 @@ namespace MHttp.Tests
                 strForm = "CurDir=" + System.Uri.EscapeDataString(strSub) + "&ShowDir=..";
                 strPage = svc.Post("/mhttpHP/mttp?=GetFileList", "application/x-www-form-urlencoded", Encoding.ASCII.GetBytes(strForm));
                 Assert.Contains(svc.WwwDir + "<BR>", strPage);
+                // ".." at the top folder: nothing above HttpTopDir is listed
+                strForm = "CurDir=" + System.Uri.EscapeDataString(svc.WwwDir) + "&ShowDir=..";
+                strPage = svc.Post("/mhttpHP/mttp?=GetFileList", "application/x-www-form-urlencoded", Encoding.ASCII.GetBytes(strForm));
+                Assert.StartsWith("HTTP/1.1 403 Forbidden", strPage);
             }
         }
 
@@ -62,7 +69,8 @@ namespace MHttp.Tests
         {
             using (var svc = new ServiceRun())
             {
-                string strBody = "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"up.txt\"\r\n"
+                string strBody = "--XyZ\r\nContent-Disposition: form-data; name=\"comment\"\r\n\r\nmy note\r\n"
+                    + "--XyZ\r\nContent-Disposition: form-data; name=\"file\"; filename=\"up.txt\"\r\n"
                     + "Content-Type: text/plain\r\n\r\nline one\r\nline two\r\n--XyZ--\r\n";
                 string strPage = svc.Post("/upload", "multipart/form-data; boundary=XyZ", Encoding.ASCII.GetBytes(strBody));
                 Assert.Contains("file upload successed.", strPage);

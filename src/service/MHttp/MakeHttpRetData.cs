@@ -135,9 +135,15 @@ namespace nsSvcMHttp
 					strDir = m_strHttpDir;
 				if (strShowDir != null)
 					strDir = Path.GetFullPath(Path.Combine(strDir, strShowDir));
-				using (MakeFileListHtm pList = new MakeFileListHtm())
+				// HttpTopDir の外は一覧しない
+				if (IsInHttpDir(Path.GetFullPath(strDir)) == false)
+					nCode = 403;
+				else
 				{
-					byarBody = pList.RetFileListHtm(strDir);
+					using (MakeFileListHtm pList = new MakeFileListHtm())
+					{
+						byarBody = pList.RetFileListHtm(strDir);
+					}
 				}
 				strType = "text/html; charset=Shift_JIS";
 			}
@@ -207,7 +213,7 @@ namespace nsSvcMHttp
 				p.ReadIni(IniInfo.KeyTable.STR_EXEFILE_PERMITFILENAMEPART, ref strNamePart);
 			}
 			string strPath = GetLocalPath(strCgiName);
-			if (strPermit.ToLower() != "true" || Path.GetFileName(strPath).IndexOf(strNamePart) < 0)
+			if (strPath == null || strPermit.ToLower() != "true" || Path.GetFileName(strPath).IndexOf(strNamePart) < 0)
 				return 403;
 			if (File.Exists(strPath) == false)
 				return 404;
@@ -225,11 +231,19 @@ namespace nsSvcMHttp
 			return 200;
 		}
 
-		// URL のパスを HttpTopDir の下のパスにする
+		// URL のパスを HttpTopDir の下のパスにする。HttpTopDir の外になれば null
 		private string GetLocalPath(string strUrlPath)
 		{
 			string strRel = strUrlPath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
-			return Path.GetFullPath(Path.Combine(m_strHttpDir, strRel));
+			string strPath = Path.GetFullPath(Path.Combine(m_strHttpDir, strRel));
+			return IsInHttpDir(strPath) ? strPath : null;
+		}
+
+		// 絶対パスが HttpTopDir そのものかその下にあるか
+		private bool IsInHttpDir(string strFullPath)
+		{
+			string strTop = Path.GetFullPath(m_strHttpDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			return (strFullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(strTop, StringComparison.Ordinal);
 		}
 
 		// フォームの値 ('+' は空白、%XX は Shift_JIS)。無ければ null
