@@ -44,10 +44,20 @@ namespace MHttp.Tests
             Assert.Equal("%2Fsrv%2Fwww", req.m_srtAttr["CurDir="]);
             Assert.Equal("..", req.m_srtAttr["ShowDir="]);
             Assert.True(req.IsContentsRecieved());
+            // a repeated field (a group of check boxes) keeps its first value; POST_srtData holds every field
+            byarForm = Encoding.ASCII.GetBytes("c=1&c=2&d=3");
+            req = Parse("POST /form HTTP/1.1\r\nContent-Length: " + byarForm.Length + "\r\n\r\n", byarForm);
+            Assert.Equal("1", req.m_srtAttr["c="]);
+            Assert.Equal("1", req.POST_srtData["c="]);
+            Assert.Equal("3", req.POST_srtData["d="]);
 
-            byte[] byarMultipart = Sjis.GetBytes("--B1\r\nContent-Disposition: form-data; name=\"f\"; filename=\"%82%A0.bin\"\r\n"
+            byte[] byarMultipart = Sjis.GetBytes("--B1\r\nContent-Disposition: form-data; name=\"t\"\r\n\r\none\r\n"
+                + "--B1\r\nContent-Disposition: form-data; name=\"t\"\r\n\r\ntwo\r\n"
+                + "--B1\r\nContent-Disposition: form-data; name=\"f\"; filename=\"%82%A0.bin\"\r\n"
                 + "Content-Type: application/octet-stream\r\n\r\n\u0001\u0002\r\n--B1--\r\n");
             req = Parse("POST /up HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=B1\r\nContent-Length: 999\r\n\r\n", byarMultipart);
+            Assert.Equal("one", req.m_srtAttr["t"]);
+            Assert.Single(req.m_arUpLoadDatas);
             Assert.Equal("あ.bin", req.m_arUpLoadDatas[0].m_strFileName);
             Assert.Equal(new byte[] { 1, 2 }, req.m_arUpLoadDatas[0].m_byarFileData);
             Assert.False(req.IsContentsRecieved());
@@ -89,6 +99,7 @@ namespace MHttp.Tests
             Assert.True(Permit("permit", "127.0.0.0/8;permit:127.0.0.5;deny", "127.0.0.5"));
             Assert.False(Permit("permit", "localhost", "127.0.0.1"));
             Assert.True(Permit("deny", "LOCALHOST;permit", "127.0.0.1"));
+            Assert.False(Permit("deny", "host;permit", "127.0.0.1"));
 
             using (var sec = new GivenSecure("deny", "10.1.2.0/24"))
             {
@@ -173,6 +184,8 @@ namespace MHttp.Tests
                 Assert.Equal(RecogKanji.m_intSJIS, kanji.ChkAllChars(Sjis.GetBytes(strText)));
                 Assert.Equal(RecogKanji.m_intUTF8, kanji.ChkAllChars(Encoding.UTF8.GetBytes(strText)));
                 Assert.Equal(RecogKanji.m_intJIS, kanji.ChkAllChars(Encoding.ASCII.GetBytes("<p>\u001b$@F|K\\\u001b(B</p>")));
+                Assert.Equal(RecogKanji.m_intJIS, kanji.ChkAllChars(Encoding.GetEncoding("iso-2022-jp").GetBytes(strText)));
+                Assert.Equal(RecogKanji.m_intEUC, kanji.ChkAllChars(new byte[] { 0x3c, 0x70, 0x3e, 0xc2, 0xeb, 0x3c, 0x2f, 0x70, 0x3e })); // <p>鷹</p>
                 Assert.Equal(RecogKanji.m_intUNKOWN, kanji.ChkAllChars(Encoding.ASCII.GetBytes("plain")));
             }
         }

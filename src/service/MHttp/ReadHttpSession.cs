@@ -277,7 +277,7 @@ namespace nsSvcMHttp
 								wkp1 += 1;
 								t = wkp1;
 								wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, enc3);
-								if (wkp1 >= 0)
+								if (wkp1 >= 0 && wkp1 < wkp5)	// filename= はこの部分の Content-Disposition 行にあるときのみ
 								{
 
 									wkp5 = ArrayCmp.ByteFind(byarRcv, wkp1 + 10, enc2);
@@ -422,7 +422,8 @@ namespace nsSvcMHttp
 									t = t + enc1.Length;
 									enc1 = null;
 
-									HttpAttr.Add(wk2, wk3);
+									if (HttpAttr.ContainsKey(wk2) == false)	// 同じ名前 (ヘッダと同じ名前も) は最初の値のまま
+										HttpAttr.Add(wk2, wk3);
 
 								}
 								// 終端の区切り文字列なら終了
@@ -474,7 +475,8 @@ namespace nsSvcMHttp
 
 						strwk2 = System.Text.Encoding.ASCII.GetString(byarRcv, wkp1 + 1, wkp2 - 1 - (wkp1 + 1) + 1);
 
-						HttpAttr.Add(strwk1, strwk2);
+						if (HttpAttr.ContainsKey(strwk1) == false)	// 同じ名前の項目 (チェックボックス等) は最初の値のまま
+							HttpAttr.Add(strwk1, strwk2);
 
 						if (wkp2 < byarRcv.Length && (byarRcv[wkp2] == 0x0d || byarRcv[wkp2] == 0x0a))
 							break;
@@ -536,9 +538,8 @@ namespace nsSvcMHttp
 
 						if ((strwk1.IndexOf("=") >= 0))
 						{
-							strKeyValue = strwk1 + strwk2;
-							// nullじゃなくて本文に文字列があるはず
-							break;
+							// 本文の項目は全て "名前=値&" としてつなぐ
+							strKeyValue = strwk1 + strwk2 + "&" + strKeyValue;
 						}
 					}
 					if (key_list is IDisposable) ((IDisposable)key_list).Dispose();
