@@ -181,9 +181,9 @@ namespace nsSvcMHttp
 			blIsJIS = false;
 			for (; nIcnt < byarParseBuff.Length; nIcnt++)
 			{
-				if (byarParseBuff[nIcnt] == 0x40)
+				if (byarParseBuff[nIcnt] == 0x40 || byarParseBuff[nIcnt] == 0x42)
 				{
-					// 2バイト文字開始コードのみ !?
+					// 2バイト文字開始コード (ESC $ @ または ESC $ B)
 					nIcnt++;
 					blIsJIS = true;
 					break;
@@ -304,14 +304,15 @@ namespace nsSvcMHttp
 			}
 			else
 			{
-				// 2バイトチェック
-				if (((byarParse[nSearch] >= 0xa1) && (byarParse[nSearch] <= 0xfe))
+				// 2バイトチェック (漢字 0xA1A1~0xFEFE、半角カナ 0x8EA1~0x8EDF)
+				if ((((byarParse[nSearch] >= 0xa1) && (byarParse[nSearch] <= 0xfe)) || (byarParse[nSearch] == 0x8e))
 					 && (nSearch + 1 < byarParse.Length))
 				{
 					sBuff = (byarParse[nSearch]);
 					sBuff = (ushort)(sBuff << 8);
 					sBuff = (ushort)(sBuff | byarParse[(nSearch + 1)]);
-					if ((sBuff >= 0x8ea1) && (sBuff <= 0x8edf))
+					if (((sBuff >= 0x8ea1) && (sBuff <= 0x8edf))
+						|| ((sBuff >= 0xa1a1) && ((sBuff & 0xff) >= 0xa1) && ((sBuff & 0xff) <= 0xfe)))
 					{
 						nReturn = (2);
 						goto VALUE_EXIT;

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections;
+using System.Text.RegularExpressions;
 namespace nsSvcMHttp
 {
 	/**
@@ -242,7 +243,9 @@ listip;	// ＩＰ情報
 			strStandardDomain = strChkStr.ToLower();
 			strCheckDomain = m_strDomain.ToLower();
 
-			if (strStandardDomain.IndexOf(strCheckDomain) >= 0)
+			// ラベルの途中からは一致させず、名前の末尾まで一致する場合のみ (xxx.example.com は example.com に一致)
+			string strLabelStart = Regex.IsMatch(strCheckDomain, @"^[a-z0-9\-]") ? @"(?<![a-z0-9\-])" : "";
+			if (Regex.IsMatch(strStandardDomain, strLabelStart + Regex.Escape(strCheckDomain) + @"(?![a-z0-9\-.])"))
 			{
 				retValue = true;
 			}
