@@ -83,6 +83,11 @@ namespace MHttp.Tests
                 ServiceRun.WaitFor(() => udp.Send(byarMsg, byarMsg.Length, new IPEndPoint(IPAddress.Loopback, 514)) > 0
                     && svc.Ini("SyslogFirstPppIpAddress") == "203.0.113.44", "the syslog IP in the ini");
                 Assert.Contains("SyslogD  :FROM 127.0.0.1 DATA: <30>Dec 10 10:00:00 router: PPPoE1 get IP:203.0.113.44", svc.Log());
+                // text that is no address is logged but not stored (the next datagram shows the first was handled)
+                foreach (string strMsg in new[] { "PPPoE1 get IP:unknown", "PPPoE1 up" })
+                    udp.Send(Encoding.ASCII.GetBytes(strMsg), strMsg.Length, new IPEndPoint(IPAddress.Loopback, 514));
+                ServiceRun.WaitFor(() => svc.Log().Contains("DATA: PPPoE1 up"), "the second datagram in the log");
+                Assert.Equal("203.0.113.44", svc.Ini("SyslogFirstPppIpAddress"));
             }
         }
 

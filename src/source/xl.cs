@@ -130,11 +130,14 @@ namespace nsSvcMHttp
 
 					ip_num = strLog.IndexOf ("PPPoE1 get IP:");
 
-					if (ip_num >= 0 )
+					// IPv4 アドレスとして読めるものだけを採用する
+					IPAddress ipPpp = null ;
+					String strPppIp = ( ip_num >= 0 ) ? strLog.Substring (ip_num + 14 ).Trim() : null ;
+					if (ip_num >= 0 && IPAddress.TryParse ( strPppIp , out ipPpp ) && ipPpp.AddressFamily == AddressFamily.InterNetwork && ipPpp.ToString() == strPppIp )
 					{
 						if ( SysLogD.m_strPppIp != null )
 							m_strPppIp = null ;
-						m_strPppIp = strLog.Substring (ip_num + 14 );
+						m_strPppIp = strPppIp ;
 
 						iniinfo = new IniInfo();
 						object objWrite = m_strPppIp ;
