@@ -424,7 +424,10 @@ namespace nsSvcMHttp
 			{
 				blRetVal = false;
 			}
-			blRetVal = true;
+			else
+			{
+				blRetVal = true;
+			}
 			return blRetVal;
 		}
 		public bool ExitPop3()
@@ -556,12 +559,10 @@ namespace nsSvcMHttp
 					wkSock.Connect(point);
 				} catch(System.Exception excpWk ) {
 					excp = excpWk;	// デバッグ時のグレー回避
-					if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
-					if( wkObj1 is System.IDisposable ) ((System.IDisposable)wkObj1).Dispose();
 					if( wkDnsEntry is System.IDisposable ) ((System.IDisposable)wkDnsEntry).Dispose();
 					if( point is System.IDisposable ) ((System.IDisposable)point).Dispose();
 					if( wkSock is System.IDisposable ) ((System.IDisposable)wkSock).Dispose();
-					return GetSocket;
+					continue;	// 次のアドレスを試す (全て駄目なら下で null を返す)
 				}
 				if(true == wkSock.Connected)
 				{
@@ -610,10 +611,9 @@ namespace nsSvcMHttp
 
 				for(nWk2 = 1; ; nWk2++)
 				{
-					sWk1 = "Received";
+					sWk1 = "Received: ";	// 2つめからは "Received: 2" のように格納されている
 					if(nWk2 > 1)
 						sWk1 += System.Convert.ToString(nWk2);
-					sWk1 += ": ";
 					if(MailDat.m_srtAttr.Contains(sWk1) == true)
 					{
 						if(MailDat.m_strarReciver == null)
@@ -843,15 +843,14 @@ namespace nsSvcMHttp
 						}
 					nRetCode += nWk1;
 					byarWk3 = null;
-					if(((byarRcv[byarRcv.Length-2] == (byte)'\r')&&(byarRcv[byarRcv.Length-1] == (byte)'\n'))
-						||(byarRcv[byarRcv.Length-1]=='\n'))
+					if((byarRcv.Length >= 1)&&(byarRcv[byarRcv.Length-1]=='\n'))
 						{
 							if(blDotEnd == false)
 								{
 									break;
 								}
-							if((byarRcv[byarRcv.Length-3] == (byte)'.')
-							   ||(byarRcv[byarRcv.Length-2] == (byte)'.'))
+							if(((byarRcv.Length >= 3)&&(byarRcv[byarRcv.Length-3] == (byte)'.'))
+							   ||((byarRcv.Length >= 2)&&(byarRcv[byarRcv.Length-2] == (byte)'.')))
 								{
 									break;
 								}
@@ -1059,6 +1058,9 @@ namespace nsSvcMHttp
 						elogp.LogOFWithDate(0,"Pop3Manager::RcvRawMailInPop3 :+OK NNN octets octets の後改行がなくてエラー(リトライ)");
 						continue;
 					}
+					// リトライ時は前回読んだヘッダを捨てて読み直す
+					if(m_arMailDatas[nMsgNo].m_srtAttr != null)
+						m_arMailDatas[nMsgNo].m_srtAttr.Clear();
 					while(nCurPos < byarWk3.Length)
 					{
 						int nNewLineWk;
