@@ -87,6 +87,7 @@ namespace nsSvcMHttp
                 m_strLogFileName = null;
             }
             m_strLogFileName = strLogFileName;
+            m_blAutoFileNameChange_Date = false;    // 指定した名前のまま (日付の名前に変えない)
         }
 
         public void OpenNameOF(int nFileNum, String strLogFileName)
@@ -147,6 +148,7 @@ namespace nsSvcMHttp
 
             bytarLogDat = null;
             Monitor.Enter(m_objLock);
+            try
             {
                 String	strNewAutoFileName;
                 if (m_blAutoFileNameChange_Date == true)
@@ -184,7 +186,15 @@ namespace nsSvcMHttp
                     m_fsLog = null;
                 }
             }
-            Monitor.Exit(m_objLock);
+            finally
+            {
+                // 書き込みで例外が出てもロックを返し、ファイルを閉じる
+                FileStream fsOpen = m_fsLog;
+                m_fsLog = null;
+                Monitor.Exit(m_objLock);
+                if (fsOpen != null)
+                    fsOpen.Dispose();
+            }
         }
 
         public void LogOF(int nFileNum, String strData)
@@ -194,23 +204,34 @@ namespace nsSvcMHttp
             strBackUpFileName = null;
 
             Monitor.Enter(m_objLock);
-            if (m_srtFileList != null)
+            try
             {
-                if (m_srtFileList.ContainsKey(nFileNum) == true)
+                if (m_srtFileList != null)
                 {
-                    bool blAutoFileNameChangeBack;
-                    blAutoFileNameChangeBack = m_blAutoFileNameChange_Date;
-                    m_blAutoFileNameChange_Date = false;
-                    strBackUpFileName = m_strLogFileName;
-                    m_strLogFileName =(string) m_srtFileList[nFileNum];
+                    if (m_srtFileList.ContainsKey(nFileNum) == true)
+                    {
+                        bool blAutoFileNameChangeBack;
+                        blAutoFileNameChangeBack = m_blAutoFileNameChange_Date;
+                        m_blAutoFileNameChange_Date = false;
+                        strBackUpFileName = m_strLogFileName;
+                        m_strLogFileName =(string) m_srtFileList[nFileNum];
 
-                    Log(strData);
-
-                    m_blAutoFileNameChange_Date = blAutoFileNameChangeBack;
-                    m_strLogFileName = strBackUpFileName;
+                        try
+                        {
+                            Log(strData);
+                        }
+                        finally
+                        {
+                            m_blAutoFileNameChange_Date = blAutoFileNameChangeBack;
+                            m_strLogFileName = strBackUpFileName;
+                        }
+                    }
                 }
             }
-            Monitor.Exit(m_objLock);
+            finally
+            {
+                Monitor.Exit(m_objLock);
+            }
         }
 
         public void LogWithDate(String strData)
