@@ -70,6 +70,21 @@ namespace MHttp.Tests
                 Assert.Equal("deny", Read(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_MODE));
                 Assert.Equal("example.com;deny:192.168.0.0/16;deny:10.1.2.0/24;permit", Read(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_DOMAIN));
                 Assert.False(Member<Button>(frm, "cmdApply").Enabled);
+
+                // OK with a port out of range: the message is closed, the screen stays and nothing is saved
+                Member<TextBox>(frm, "txtHttp1_Port").Text = "70000";
+                ServiceRun.WaitFor(() => { Application.DoEvents(); return Member<Button>(frm, "cmdOK").Enabled; }, "OK to be enabled");
+                var timer = new Timer { Interval = 200 };
+                timer.Tick += (o, e) =>
+                {
+                    foreach (Form f in Application.OpenForms)
+                        if (f.GetType().Name == "MessageBoxForm") { f.Close(); break; }
+                };
+                timer.Start();
+                Member<Button>(frm, "cmdOK").PerformClick();
+                timer.Stop();
+                Assert.True(frm.Visible);
+                Assert.Equal("8123", Read(IniInfo.KeyTable.STR_HTTPFILE_PORT));
                 frm.Close();
             }
             Directory.Delete(strDir, true);

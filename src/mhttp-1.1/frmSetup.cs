@@ -1036,6 +1036,8 @@ namespace nsSvcMHttp
 
         private void cmdOK_Click(object sender, System.EventArgs e)
         {
+            if (ChkInputData() == false)
+                return;     // 入力に誤りがあれば保存も終了もせず、画面に残す
             UpdateIni();
             Close();
         }
