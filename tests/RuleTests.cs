@@ -32,7 +32,7 @@ namespace MHttp.Tests
             Assert.Equal(HttpRequestData.REQUESTType_GET, req.RequestType);
             Assert.Equal("/日記/a+b.htm", req.GET_FileName);
             Assert.False(req.IsNotKeepAlive());
-            Assert.True(Parse("GET / HTTP/1.1\r\nConnection: Close\r\n\r\n").IsNotKeepAlive());
+            Assert.True(Parse("GET / HTTP/1.1\r\nConnection: Close\r\nAccept: text/html\r\nAccept: */*\r\n\r\n").IsNotKeepAlive());
 
             req = Parse("GET /x.cgi?a=1&b=2 HTTP/1.1\r\nHost: x\r\n\r\n");
             Assert.Equal(HttpRequestData.REQUESTType_CGI, req.RequestType);

@@ -90,8 +90,9 @@ namespace nsSvcMHttp
 					a_strOpt = System.Text.Encoding.ASCII.GetString(byArgWk);
 					byArgWk = null;
 
-					// ヘッダ部分を作る
-					HttpAttr.Add(a_strKey, a_strOpt);
+					// ヘッダ部分を作る (同じ名前のヘッダは最初の値のまま)
+					if (HttpAttr.ContainsKey(a_strKey) == false)
+						HttpAttr.Add(a_strKey, a_strOpt);
 					// 次のポインタへ
 					nHead = nNl + 1;
 
