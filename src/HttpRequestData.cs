@@ -21,11 +21,11 @@ namespace nsSvcMHttp
         {
             if (blDisposing == true)
             {
-                ih();
+                ReleaseResources();
             }
         }
 
-        private void ih()
+        private void ReleaseResources()
         {
             m_byarFileData = null;
         }
@@ -78,7 +78,7 @@ namespace nsSvcMHttp
             m_arUpLoadDatas = null;
         }
 
-        private void ii()
+        private void ReleaseResources()
         {
             // ここでクラス内部のマネージオブジェクトの破棄を行う
             if (GET_FileName != null)
@@ -364,7 +364,7 @@ namespace nsSvcMHttp
         {
             if (blDisposing == true)
             {
-                ii();
+                ReleaseResources();
             }
         }
 

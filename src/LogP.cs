@@ -348,7 +348,7 @@ namespace nsSvcMHttp
         {
             if (blDisposing == true)
             {
-                ig();
+                ReleaseResources();
             }
         }
 
@@ -358,7 +358,7 @@ namespace nsSvcMHttp
             GC.SuppressFinalize(this);
         }
 
-        private void ig()
+        private void ReleaseResources()
         {
         }
     }

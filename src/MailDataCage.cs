@@ -29,7 +29,7 @@ namespace nsSvcMHttp
 			m_byarData			=null;
 		}
 
-		private void iw()
+		private void ReleaseResources()
 		{
 			if(m_srtAttr != null)
 			{
@@ -55,7 +55,7 @@ namespace nsSvcMHttp
 		{
 			if (disposing)
 			{
-				iw();
+				ReleaseResources();
 			}
 		}
 

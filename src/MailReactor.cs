@@ -45,7 +45,7 @@ namespace nsSvcMHttp
 		/// <summary>
 		/// 　デストラクタです。ExitMailReactor も行います。
 		/// </summary>
-		private void ix()
+		private void ReleaseResources()
 		{
 			ExitMailReactor();
 			IDisposable		pMemIDisposable;
@@ -533,7 +533,7 @@ namespace nsSvcMHttp
 		{
 			if (disposing)
 			{
-				ix();
+				ReleaseResources();
 			}
 		}
 

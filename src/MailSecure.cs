@@ -9,7 +9,7 @@ namespace nsSvcMHttp
 
 		#region デストラクタ・クローズ
 
-		private void iv()
+		private void ReleaseResources()
 		{
 
 		}
@@ -61,22 +61,22 @@ namespace nsSvcMHttp
 
 
 
-		protected override void Dispose(bool e)
+		protected override void Dispose(bool disposing)
 		{
-			if(e)
+			if(disposing)
 			{
 				try
 				{
-					iv();
+					ReleaseResources();
 				}
 				finally
 				{
 
-					base.Dispose(e);
+					base.Dispose(disposing);
 				}
 				return;
 			}
-			base.Dispose(e);
+			base.Dispose(disposing);
 		}
 
 		#endregion

@@ -1260,9 +1260,9 @@ namespace nsSvcMHttp
 		}
 
 		#region IDisposable メンバ
-		protected virtual void Dispose( bool eNum )
+		protected virtual void Dispose( bool disposing )
 		{
-			if(eNum) ReleaseResources();
+			if(disposing) ReleaseResources();
 		}
 		public void Dispose()
 		{

@@ -35,7 +35,7 @@ namespace nsSvcMHttp
 				}
 			}
 		}
-		private void iy()
+		private void ReleaseResources()
 		{
 			m_pLogP.Close();
 			m_pLogP.ExitLogP();
@@ -112,7 +112,7 @@ namespace nsSvcMHttp
 			{
 				try
 				{
-					iy();
+					ReleaseResources();
 				}
 				finally
 				{

@@ -161,9 +161,9 @@ namespace nsSvcMHttp
 
 		#region IDisposeable メンバ
 
-		protected virtual void Dispose(Boolean e)
+		protected virtual void Dispose(Boolean disposing)
 		{
-			if ( e ) 
+			if ( disposing ) 
 			{
 				ReleaseResources();
 				return ;
