@@ -16,7 +16,7 @@ namespace nsSvcMHttp
                 int nRcv;
                 try
                 {
-                    nRcv = m_scKocket.EndReceive(ar);
+                    nRcv = m_scSocket.EndReceive(ar);
                 }
                 catch (Exception)
                 {

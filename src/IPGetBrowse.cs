@@ -40,7 +40,7 @@ namespace nsSvcMHttp
         private enmError m_nError;
         private DateTime m_dteKickTime;
 
-        private static bool m_blFirstUsePrc300;
+        private static bool m_blFirstUsePrs300;
         public static string m_strIpStr;
 
         private Socket m_s;
@@ -58,7 +58,7 @@ namespace nsSvcMHttp
             m_byarSnd = null;
             m_byarRcv = null;
 
-            m_blFirstUsePrc300 = this.IsUsePrs300();
+            m_blFirstUsePrs300 = this.IsUsePrs300();
         }
 
         private void ReleaseResources()
@@ -91,7 +91,7 @@ namespace nsSvcMHttp
         #region public処理
         public bool StartBrowse()
         {
-            if (m_blFirstUsePrc300)
+            if (m_blFirstUsePrs300)
             {
                 if (m_nState == enmStatus.POLL_WAITSTART || m_nState == enmStatus.POLL_WAIT)
                 {
@@ -202,7 +202,7 @@ namespace nsSvcMHttp
 
         public static bool UseFirstPrs300()
         {
-            bool blRet = m_blFirstUsePrc300;
+            bool blRet = m_blFirstUsePrs300;
             return blRet;
         }
 
@@ -643,16 +643,16 @@ namespace nsSvcMHttp
         /// <returns></returns>
         private bool IsUsePrs300()
         {
-            string strUsePrc300=null;
-            strUsePrc300 = "false";
+            string strUsePrs300=null;
+            strUsePrs300 = "false";
 
             IniInfo objInfo = new IniInfo();
-            objInfo.ReadIni(11, ref strUsePrc300);  //usePrc300に興味あり
+            objInfo.ReadIni(11, ref strUsePrs300);  //usePrs300に興味あり
 
-            strUsePrc300 = strUsePrc300.ToLower();
+            strUsePrs300 = strUsePrs300.ToLower();
 
             bool blRet = false;
-            if (strUsePrc300 == "true")                //trueならtrue
+            if (strUsePrs300 == "true")                //trueならtrue
             {
                 blRet = true;
             }
@@ -722,7 +722,7 @@ namespace nsSvcMHttp
                 RCV_ERR = 3,
             }
 
-            private Socket m_scKocket;                 // ソケットハンドラ
+            private Socket m_scSocket;                 // ソケットハンドラ
 
             private SocketAsyncEventArgs m_evSend;
             private SocketAsyncEventArgs m_evRcv;
@@ -861,7 +861,7 @@ namespace nsSvcMHttp
                 m_dteSndTimeOut = dteNow;
 
 
-                blRet = m_scKocket.SendAsync(m_evSend);
+                blRet = m_scSocket.SendAsync(m_evSend);
 
                 if (blRet == false)
                 {
@@ -908,7 +908,7 @@ namespace nsSvcMHttp
 
                 // 受信開始
                 System.Threading.Thread.Sleep(0);
-                m_scKocket.BeginReceive( m_byarRcvData, 0
+                m_scSocket.BeginReceive( m_byarRcvData, 0
                     , nSize, SocketFlags.None, m_dltRcvCallBack, this);     // 受信開始
                 
                 return true;
@@ -957,7 +957,7 @@ namespace nsSvcMHttp
 
                 // 受信開始
                 System.Threading.Thread.Sleep(0);
-                m_scKocket.BeginReceive(m_byarRcvData, m_nRcvCount       //継続に注意
+                m_scSocket.BeginReceive(m_byarRcvData, m_nRcvCount       //継続に注意
                     , nAddSize, SocketFlags.None, m_dltRcvCallBack, this);     // 受信開始
 
                 return true;
@@ -972,7 +972,7 @@ namespace nsSvcMHttp
             public void TryRcvMore()
             {
                 // 受信開始
-                m_scKocket.BeginReceive(m_byarRcvData, m_nRcvCount
+                m_scSocket.BeginReceive(m_byarRcvData, m_nRcvCount
                     , m_byarRcvData.Length - m_nRcvCount, SocketFlags.None, m_dltRcvCallBack, this);     // 受信開始
             }
 
@@ -1153,7 +1153,7 @@ namespace nsSvcMHttp
             /// </summary>
             public void SetSocket( ref Socket socket)
             {
-                this.m_scKocket = socket;
+                this.m_scSocket = socket;
             }
 
             #region IDisposable メンバ

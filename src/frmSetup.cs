@@ -1425,7 +1425,7 @@ namespace nsSvcMHttp
             m_plvwHttp2_Acl_wndProcPtr = ptrLvw;
 
 
-            m_lvwHttp2_Acl_uloldWndProc = Module1.SetWindowLongW((lvwHttp2_Acl.Handle).ToInt32(), Module1.GWL_WNDPROC, m_plvwHttp2_Acl_wndProcPtr.ToPointer());
+            m_lvwHttp2_Acl_uloldWndProc = User32.SetWindowLongW((lvwHttp2_Acl.Handle).ToInt32(), User32.GWL_WNDPROC, m_plvwHttp2_Acl_wndProcPtr.ToPointer());
 		}
 		
 		
@@ -1433,7 +1433,7 @@ namespace nsSvcMHttp
 		
 		private unsafe void UnsetSubclass_lvwHttp2_Acl()
 		{
-            Module1.SetWindowLongW((lvwHttp2_Acl.Handle).ToInt32(), Module1.GWL_WNDPROC, m_lvwHttp2_Acl_uloldWndProc);
+            User32.SetWindowLongW((lvwHttp2_Acl.Handle).ToInt32(), User32.GWL_WNDPROC, m_lvwHttp2_Acl_uloldWndProc);
 		}
 		
 		private unsafe int lvwHttp2_Acl_WndProc(IntPtr hwnd, uint msg, uint wParam, int lParam)
@@ -1454,7 +1454,7 @@ namespace nsSvcMHttp
 					}
 					break;
 			}
-			return Module1.CallWindowProcW(m_lvwHttp2_Acl_uloldWndProc, hwnd.ToInt32(), msg, wParam, lParam);
+			return User32.CallWindowProcW(m_lvwHttp2_Acl_uloldWndProc, hwnd.ToInt32(), msg, wParam, lParam);
 		}
 	}
 }

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace nsSvcMHttp
 {
 	// user32 の呼び出し (frmSetup の ListView サブクラス化用)
-	public unsafe class Module1
+	public unsafe class User32
 	{
 		public const int GWL_WNDPROC = -4;
 
