@@ -74,19 +74,19 @@ namespace nsSvcMHttp
             foreach (IPAddress iPAddress in iphostentry.AddressList)
             {
                 var iPEndPoint = new IPEndPoint(iPAddress, nPort);
-                var socket1 = new Socket(iPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                var sockTry = new Socket(iPEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 try
                 {
-                    socket1.Connect(iPEndPoint);
+                    sockTry.Connect(iPEndPoint);
                 }
                 catch (Exception)
                 {
-                    socket1.Dispose();
+                    sockTry.Dispose();
                     return null;
                 }
-                if (socket1.Connected)
+                if (sockTry.Connected)
                 {
-                    socket = socket1;
+                    socket = sockTry;
                     break;
                 }
             }
@@ -111,8 +111,8 @@ namespace nsSvcMHttp
                 this.Close();
                 return strIp;
             }
-            var text2 = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
-            if (text2.Substring(text2.Length - 10) != "login   : ")
+            var strRcv = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
+            if (strRcv.Substring(strRcv.Length - 10) != "login   : ")
             {
                 this.Close();
                 return strIp;
@@ -129,8 +129,8 @@ namespace nsSvcMHttp
                 this.Close();
                 return strIp;
             }
-            text2 = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
-            if (text2.Substring(text2.Length - 10, 10) != "Password: ")
+            strRcv = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
+            if (strRcv.Substring(strRcv.Length - 10, 10) != "Password: ")
             {
                 this.Close();
                 return strIp;
@@ -147,13 +147,13 @@ namespace nsSvcMHttp
                 this.Close();
                 return strIp;
             }
-            text2 = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
-            if (text2.IndexOf("\r\n### Welcome To ADSL MODEM NV3 ###") < 0)
+            strRcv = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
+            if (strRcv.IndexOf("\r\n### Welcome To ADSL MODEM NV3 ###") < 0)
             {
                 this.Close();
                 return strIp;
             }
-            if (text2.IndexOf(">") < 0)
+            if (strRcv.IndexOf(">") < 0)
             {
                 this.Close();
                 return strIp;
@@ -170,94 +170,94 @@ namespace nsSvcMHttp
                 this.Close();
                 return strIp;
             }
-            var text7 = "IP ADDRESS       ..... ";
-            text2 = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
-            var num11 = text2.IndexOf(text7);
-            if (num11 < 0)
+            var strIpTitle = "IP ADDRESS       ..... ";
+            strRcv = System.Text.Encoding.ASCII.GetString(this.m_byarRcv);
+            var nIpTitlePos = strRcv.IndexOf(strIpTitle);
+            if (nIpTitlePos < 0)
             {
                 this.Close();
                 return strIp;
             }
-            var flag7 = false;
-            var array = System.Text.Encoding.ASCII.GetBytes(text7);
+            var blTitleFound = false;
+            var byarIpTitle = System.Text.Encoding.ASCII.GetBytes(strIpTitle);
             var i = 0;
-            while (i < this.m_byarRcv.Length - array.Length)
+            while (i < this.m_byarRcv.Length - byarIpTitle.Length)
             {
                 int j;
-                for (j = 0; j < array.Length; j = j + 1)
+                for (j = 0; j < byarIpTitle.Length; j = j + 1)
                 {
-                    if (array[j] != this.m_byarRcv[i + j])
+                    if (byarIpTitle[j] != this.m_byarRcv[i + j])
                     {
                         break;
                     }
                 }
-                if (j >= array.Length)
+                if (j >= byarIpTitle.Length)
                 {
-                    flag7 = true;
+                    blTitleFound = true;
                     break;
                 }
                 i = i + 1;
             }
-            i = i + array.Length;
-            array = null;
-            if (!flag7)
+            i = i + byarIpTitle.Length;
+            byarIpTitle = null;
+            if (!blTitleFound)
             {
                 return strIp;
             }
-            bool flag8 = false;
+            bool blBadFormat = false;
             var stringBuilder = new System.Text.StringBuilder();
             for (var k = 0; k < 4; k = k + 1)
             {
-                var num12 = this.m_byarRcv[i + k * 4];
-                switch (num12)
+                var byDigit = this.m_byarRcv[i + k * 4];
+                switch (byDigit)
                 {
                     case 32:
                     case 48:
                     case 49:
                     case 50:
-                        if (num12 == 49 || num12 == 50)
+                        if (byDigit == 49 || byDigit == 50)
                         {
-                            stringBuilder.Append(num12 - 48);
+                            stringBuilder.Append(byDigit - 48);
                         }
-                        num12 = this.m_byarRcv[i + k * 4 + 1];
-                        if (num12 != 32)
+                        byDigit = this.m_byarRcv[i + k * 4 + 1];
+                        if (byDigit != 32)
                         {
-                            if (num12 < 48 || num12 > 57)
+                            if (byDigit < 48 || byDigit > 57)
                             {
-                                flag8 = true;
+                                blBadFormat = true;
                                 break;
                             }
                         }
-                        if (num12 >= 48 && num12 <= 57)
+                        if (byDigit >= 48 && byDigit <= 57)
                         {
-                            stringBuilder.Append(num12 - 48);
+                            stringBuilder.Append(byDigit - 48);
                         }
-                        num12 = this.m_byarRcv[i + k * 4 + 2];
-                        if (num12 < 48 || num12 > 57)
+                        byDigit = this.m_byarRcv[i + k * 4 + 2];
+                        if (byDigit < 48 || byDigit > 57)
                         {
-                            flag8 = true;
+                            blBadFormat = true;
                             break;
                         }
-                        stringBuilder.Append(num12 - 48);
+                        stringBuilder.Append(byDigit - 48);
                         if (k == 3)
                         {
                             break;
                         }
-                        num12 = this.m_byarRcv[i + k * 4 + 3];
-                        if (num12 != 46)
+                        byDigit = this.m_byarRcv[i + k * 4 + 3];
+                        if (byDigit != 46)
                         {
-                            flag8 = true;
+                            blBadFormat = true;
                             break;
                         }
                         stringBuilder.Append(".");
                         continue;
                     default:
-                        flag8 = true;
+                        blBadFormat = true;
                         break;
                 }
                 break;
             }
-            if (!flag8)
+            if (!blBadFormat)
             {
                 var strIpNv3 = stringBuilder.ToString();
                 strIp = strIpNv3;
@@ -273,7 +273,7 @@ namespace nsSvcMHttp
         [return: MarshalAs(UnmanagedType.U1)]
         private bool Rcv(int nCnt)
         {
-            byte[] array = null;
+            byte[] byarWk = null;
             bool blnr = false;
             SocketException exception = null;
             if (this.m_byarRcv == null)
@@ -281,20 +281,20 @@ namespace nsSvcMHttp
                 this.m_byarRcv = new byte[0];
             }
             System.Array.Resize(ref this.m_byarRcv, 0);
-            int num = 0;
+            int nRcvTotal = 0;
             var dateTime = System.DateTime.Now.AddMilliseconds(300.0);
-            while (System.DateTime.Now < dateTime && num < nCnt)
+            while (System.DateTime.Now < dateTime && nRcvTotal < nCnt)
             {
-                int num2;
+                int nRcv;
                 try
                 {
-                    array = new byte[100];
-                    num2 = this.m_socket.Receive(array, array.Length, SocketFlags.None);
+                    byarWk = new byte[100];
+                    nRcv = this.m_socket.Receive(byarWk, byarWk.Length, SocketFlags.None);
                 }
                 catch (SocketException exception2)
                 {
                     exception = exception2;
-                    array = null;
+                    byarWk = null;
                     if (exception.SocketErrorCode != SocketError.TimedOut)
                     {
                         return blnr;
@@ -303,18 +303,18 @@ namespace nsSvcMHttp
                 }
                 catch (Exception)
                 {
-                    array = null;
+                    byarWk = null;
                     return blnr;
                 }
-                if (num2 <= 0)
+                if (nRcv <= 0)
                 {
                     continue;
                 }
                 dateTime = System.DateTime.Now.AddMilliseconds(300.0);
-                Array.Resize(ref this.m_byarRcv, num + num2);
-                Array.Copy(array, 0, this.m_byarRcv, num, num2);
-                num = num + num2;
-                array = null;
+                Array.Resize(ref this.m_byarRcv, nRcvTotal + nRcv);
+                Array.Copy(byarWk, 0, this.m_byarRcv, nRcvTotal, nRcv);
+                nRcvTotal = nRcvTotal + nRcv;
+                byarWk = null;
             }
             if (this.m_byarRcv.Length >= nCnt)
             {
@@ -326,35 +326,35 @@ namespace nsSvcMHttp
         [return: MarshalAs(UnmanagedType.U1)]
         private bool Send()
         {
-            byte[] array = null;
+            byte[] byarRest = null;
             bool blnr = false;
-            int num;
+            int nSent;
             try
             {
-                num = this.m_socket.Send(this.m_byarSnd, this.m_byarSnd.Length, SocketFlags.None);
+                nSent = this.m_socket.Send(this.m_byarSnd, this.m_byarSnd.Length, SocketFlags.None);
             }
             catch (Exception)
             {
                 return blnr;
             }
-            if (num != this.m_byarSnd.Length)
+            if (nSent != this.m_byarSnd.Length)
             {
-                while (num < this.m_byarSnd.Length)
+                while (nSent < this.m_byarSnd.Length)
                 {
-                    array = new byte[(this.m_byarSnd.Length - num)];
-                    Array.Copy(this.m_byarSnd, num, array, 0, this.m_byarSnd.Length - num);
-                    int num2;
+                    byarRest = new byte[(this.m_byarSnd.Length - nSent)];
+                    Array.Copy(this.m_byarSnd, nSent, byarRest, 0, this.m_byarSnd.Length - nSent);
+                    int nSentMore;
                     try
                     {
-                        num2 = this.m_socket.Send(array, array.Length, SocketFlags.None);
+                        nSentMore = this.m_socket.Send(byarRest, byarRest.Length, SocketFlags.None);
                     }
                     catch (Exception)
                     {
-                        array = null;
+                        byarRest = null;
                         return blnr;
                     }
-                    array = null;
-                    num = num + num2;
+                    byarRest = null;
+                    nSent = nSent + nSentMore;
                 }
             }
             blnr = true;

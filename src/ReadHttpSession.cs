@@ -37,16 +37,16 @@ namespace nsSvcMHttp
 			string a_strOpt	// ヘッダ部分のキーワードに対する引数
 
 				= null;
-			bool bDobyStartFlag = false;
+			bool bBodyStartFlag = false;
 			#endregion
 
 			HttpAttr.Clear();
 			//ファイルヘッダ解析
-			bool bExistDobyFlag = false;
+			bool bExistBodyFlag = false;
 
 			// 全部のバイト列について
 			int nHead = 0;
-			int nDobyNo = -1;
+			int nBodyNo = -1;
 
 			while (nHead < byarRcv.Length)
 			{
@@ -116,10 +116,10 @@ namespace nsSvcMHttp
 						if (nHead < byarRcv.Length - 1 && byarRcv[nHead] == '\r' && byarRcv[nHead + 1] == '\n')
 						{
 							nHead = nHead + 2;
-							bExistDobyFlag = true;
-							nDobyNo = nHead;
+							bExistBodyFlag = true;
+							nBodyNo = nHead;
 
-							nWk = byarRcv.Length - nDobyNo;
+							nWk = byarRcv.Length - nBodyNo;
 
 							break;
 						}
@@ -128,8 +128,8 @@ namespace nsSvcMHttp
 							if (byarRcv[nHead] == '\n')
 							{
 								nHead = nHead + 1;
-								nDobyNo = nHead;
-								nWk = byarRcv.Length - nDobyNo;
+								nBodyNo = nHead;
+								nWk = byarRcv.Length - nBodyNo;
 								break;
 							}
 						}
@@ -145,7 +145,7 @@ namespace nsSvcMHttp
 			}
 
 			// もしも空行検出できずに終了したなら 不正な行動データと見なす
-			if (nDobyNo == -1)
+			if (nBodyNo == -1)
 			{
 				#region 行動データでないケース
 				if (HttpAttr != null)
@@ -153,7 +153,7 @@ namespace nsSvcMHttp
 					HttpAttr = null;
 				}
 
-				return bDobyStartFlag;
+				return bBodyStartFlag;
 				#endregion
 			}
 			else
@@ -190,18 +190,18 @@ namespace nsSvcMHttp
 					bool bThreadMimeErr = false;
 					string strBodyTag;
 
-					byte[] pbydobysplitter;
+					byte[] pbybodysplitter;
 					int wkp5;
 					int wkpend;
 					int wkpdataend;
 					int ii;
 
-					byte[] enc1;
-					byte[] enc2 = new byte[2];
+					byte[] byarPart;
+					byte[] byarCrLf = new byte[2];
 
-					byte[] enc3;
-					byte[] enc4;
-					byte[] enc5;
+					byte[] byarFileNameTag;
+					byte[] byarNameTag;
+					byte[] byarContentTypeTag;
 					String wk2;
 					String wk3;
 
@@ -215,22 +215,22 @@ namespace nsSvcMHttp
 
 					if (strBodyTag != null)
 					{
-						pbydobysplitter = System.Text.Encoding.ASCII.GetBytes(strBodyTag);
+						pbybodysplitter = System.Text.Encoding.ASCII.GetBytes(strBodyTag);
 
-						t = ArrayCmp.ByteFind(byarRcv, nDobyNo, pbydobysplitter);
+						t = ArrayCmp.ByteFind(byarRcv, nBodyNo, pbybodysplitter);
 
-						enc2[0] = 0x0d;
-						enc2[1] = 0x0a;
+						byarCrLf[0] = 0x0d;
+						byarCrLf[1] = 0x0a;
 
-						enc4 = System.Text.Encoding.ASCII.GetBytes("name=");
-						enc5 = System.Text.Encoding.ASCII.GetBytes("Content-Type: ");
-						enc3 = System.Text.Encoding.ASCII.GetBytes("filename=\"");
+						byarNameTag = System.Text.Encoding.ASCII.GetBytes("name=");
+						byarContentTypeTag = System.Text.Encoding.ASCII.GetBytes("Content-Type: ");
+						byarFileNameTag = System.Text.Encoding.ASCII.GetBytes("filename=\"");
 
 						if (t >= 0)
 						{
 							while (t < byarRcv.Length)
 							{
-								wkpend = ArrayCmp.ByteFind(byarRcv, t + pbydobysplitter.Length, pbydobysplitter);
+								wkpend = ArrayCmp.ByteFind(byarRcv, t + pbybodysplitter.Length, pbybodysplitter);
 
 								if (wkpend < 0)
 								{
@@ -238,17 +238,17 @@ namespace nsSvcMHttp
 									break;
 								}
 
-								wkp5 = ArrayCmp.ByteFind(byarRcv, t + (pbydobysplitter.Length) + 1, enc2);
+								wkp5 = ArrayCmp.ByteFind(byarRcv, t + (pbybodysplitter.Length) + 1, byarCrLf);
 								if (wkp5 < 0)
 								{
-									wkp5 = ArrayCmp.ByteSearch(byarRcv, t + (pbydobysplitter.Length) + 1, 0x0a);
+									wkp5 = ArrayCmp.ByteSearch(byarRcv, t + (pbybodysplitter.Length) + 1, 0x0a);
 								}
 								if (wkp5 < 0)
 								{
 									bThreadMimeErr = true;
 									break;
 								}
-								wkp = ArrayCmp.ByteFind(byarRcv, t, enc4);
+								wkp = ArrayCmp.ByteFind(byarRcv, t, byarNameTag);
 								if (wkp < 0)
 								{
 									bThreadMimeErr = true;
@@ -268,20 +268,20 @@ namespace nsSvcMHttp
 									break;
 								}
 
-								enc1 = null;
+								byarPart = null;
 
 								// 2行めの属性値を取得
-								enc1 = new byte[wkp1 - 1 - (wkp + 6) + 1];
-								Array.Copy(byarRcv, wkp + 6, enc1, 0, wkp1 - 1 - (wkp + 6) + 1);
-								wk2 = Encoding.ASCII.GetString(enc1);
-								enc1 = null;
+								byarPart = new byte[wkp1 - 1 - (wkp + 6) + 1];
+								Array.Copy(byarRcv, wkp + 6, byarPart, 0, wkp1 - 1 - (wkp + 6) + 1);
+								wk2 = Encoding.ASCII.GetString(byarPart);
+								byarPart = null;
 								wkp1 += 1;
 								t = wkp1;
-								wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, enc3);
+								wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, byarFileNameTag);
 								if (wkp1 >= 0 && wkp1 < wkp5)	// filename= はこの部分の Content-Disposition 行にあるときのみ
 								{
 
-									wkp5 = ArrayCmp.ByteFind(byarRcv, wkp1 + 10, enc2);
+									wkp5 = ArrayCmp.ByteFind(byarRcv, wkp1 + 10, byarCrLf);
 									if (wkp5 < 0)
 									{
 										wkp5 = ArrayCmp.ByteSearch(byarRcv, wkp1 + 10, 0x0a);
@@ -299,24 +299,24 @@ namespace nsSvcMHttp
 										break;
 									}
 
-									enc1 = new byte[wkp2 - 1 - (wkp1 + 10) + 1];
-									Array.Copy(byarRcv, wkp1 + 10, enc1, 0, wkp2 - 1 - (wkp1 + 10) + 1);
+									byarPart = new byte[wkp2 - 1 - (wkp1 + 10) + 1];
+									Array.Copy(byarRcv, wkp1 + 10, byarPart, 0, wkp2 - 1 - (wkp1 + 10) + 1);
 
 									PerEnc enc = new PerEnc();
-									wk3 = enc.GetPerEnc(enc1);
-									enc1 = null;
+									wk3 = enc.GetPerEnc(byarPart);
+									byarPart = null;
 									if (enc != null) ((IDisposable)enc).Dispose();
-									wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, enc5);
+									wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, byarContentTypeTag);
 									if (wkp1 < 0)
 									{
 										bThreadMimeErr = true;
 										break;
 									}
 
-									wkp1 = wkp1 + enc5.Length;
+									wkp1 = wkp1 + byarContentTypeTag.Length;
 
 									int wkfind_1st_ret;
-									wkfind_1st_ret = ArrayCmp.ByteFind(byarRcv, wkp1, enc2);
+									wkfind_1st_ret = ArrayCmp.ByteFind(byarRcv, wkp1, byarCrLf);
 									if (wkfind_1st_ret < 0)
 									{
 										wkfind_1st_ret = ArrayCmp.ByteSearch(byarRcv, wkp1, 0x0a);
@@ -349,13 +349,13 @@ namespace nsSvcMHttp
 									{
 										wkpdataend--;
 									}
-									if (bExistDobyFlag == true && byarRcv[wkpdataend] == 0x0d)
+									if (bExistBodyFlag == true && byarRcv[wkpdataend] == 0x0d)
 									{
 										wkpdataend--;
 									}
 
-									enc1 = new byte[wkpdataend - wkp1 + 1];
-									Array.Copy(byarRcv, wkp1, enc1, 0, wkpdataend - wkp1 + 1);
+									byarPart = new byte[wkpdataend - wkp1 + 1];
+									Array.Copy(byarRcv, wkp1, byarPart, 0, wkpdataend - wkp1 + 1);
 									t = wkp1 + wkpend - wkp1 + 1;
 
 									HttpRequestData_Upload[] wkUpLoadDatas;
@@ -378,7 +378,7 @@ namespace nsSvcMHttp
 
 									// 今のがマルチパートである
 									HttpRequestData_Upload p = pUpLoadDatas[pUpLoadDatas.Length - 1];
-									p.m_byarFileData = enc1;
+									p.m_byarFileData = byarPart;
 									p.m_strAttr = wk2;
 									p.m_strFileName = wk3;
 									// これを作るのが本業
@@ -405,7 +405,7 @@ namespace nsSvcMHttp
 											t = t + 1;
 									}
 
-									wkp5 = ArrayCmp.ByteFind(byarRcv, t, enc2);
+									wkp5 = ArrayCmp.ByteFind(byarRcv, t, byarCrLf);
 									if (wkp5 < 0)
 									{
 										wkp5 = ArrayCmp.ByteSearch(byarRcv, t, 0x0a);
@@ -417,18 +417,18 @@ namespace nsSvcMHttp
 									}
 
 									// ここに属性値が入る
-									enc1 = new byte[wkp5 - 1 - t + 1];
-									Array.Copy(byarRcv, t, enc1, 0, enc1.Length);
-									wk3 = System.Text.Encoding.ASCII.GetString(enc1);
-									t = t + enc1.Length;
-									enc1 = null;
+									byarPart = new byte[wkp5 - 1 - t + 1];
+									Array.Copy(byarRcv, t, byarPart, 0, byarPart.Length);
+									wk3 = System.Text.Encoding.ASCII.GetString(byarPart);
+									t = t + byarPart.Length;
+									byarPart = null;
 
 									if (HttpAttr.ContainsKey(wk2) == false)	// 同じ名前 (ヘッダと同じ名前も) は最初の値のまま
 										HttpAttr.Add(wk2, wk3);
 
 								}
 								// 終端の区切り文字列なら終了
-								if ((wkpend + (pbydobysplitter.Length) + 2 < byarRcv.Length) && byarRcv[wkpend + (pbydobysplitter.Length) + 0] == 0x2D && byarRcv[wkpend + (pbydobysplitter.Length) + 1] == 0x2D)
+								if ((wkpend + (pbybodysplitter.Length) + 2 < byarRcv.Length) && byarRcv[wkpend + (pbybodysplitter.Length) + 0] == 0x2D && byarRcv[wkpend + (pbybodysplitter.Length) + 1] == 0x2D)
 								{
 									break;
 								}
@@ -444,11 +444,11 @@ namespace nsSvcMHttp
 						}
 
 						strBodyTag = null;
-						pbydobysplitter = null;
-						enc2 = null;
-						enc4 = null;
-						enc3 = null;
-						enc5 = null;
+						pbybodysplitter = null;
+						byarCrLf = null;
+						byarNameTag = null;
+						byarFileNameTag = null;
+						byarContentTypeTag = null;
 					}
 					#endregion
 
@@ -457,7 +457,7 @@ namespace nsSvcMHttp
 				{
 					#region  kwdarg是非翻訳
 
-					wkp = nDobyNo;
+					wkp = nBodyNo;
 					while (nHead < byarRcv.Length)
 					{
 						wkp1 = ArrayCmp.ByteSearch(byarRcv, wkp, 0x3D);
@@ -604,7 +604,7 @@ namespace nsSvcMHttp
 				}
 				else
 				{
-					return bDobyStartFlag;
+					return bBodyStartFlag;
 				}
 
 				// とりあえずデフォルトのブラウザ
@@ -644,7 +644,7 @@ namespace nsSvcMHttp
 
 					pHttpReq.m_byarContents = new byte[nWk];
 
-					Array.Copy(byarRcv, nDobyNo, pHttpReq.m_byarContents, 0, nWk);
+					Array.Copy(byarRcv, nBodyNo, pHttpReq.m_byarContents, 0, nWk);
 				}
 
 				pHttpReq.ClientIp = strRemoteIp;
@@ -652,9 +652,9 @@ namespace nsSvcMHttp
 
 
 
-				bDobyStartFlag = true; // 解析おｋ
+				bBodyStartFlag = true; // 解析おｋ
 
-				return bDobyStartFlag;
+				return bBodyStartFlag;
 				#endregion
 			}
 
