@@ -362,7 +362,7 @@ namespace nsSvcMHttp
 
                 iniPin= new IniInfo();
                 strName = "ntt.setup";
-                iniPin.ReadIni(12, ref strName);       // ntt.setupを取りに行ってみる
+                iniPin.ReadIni(IniInfo.KeyTable.STR_PRS300MODEM_IPADDRESS, ref strName);       // ntt.setupを取りに行ってみる
             
                 using ( iniPin )
                 {
@@ -442,8 +442,8 @@ namespace nsSvcMHttp
             string strId="user";
             string strPwd="password";
 
-            objIniInfo.ReadIni(13, ref strId);
-            objIniInfo.ReadIni(14, ref strPwd);
+            objIniInfo.ReadIni(IniInfo.KeyTable.STR_PRS300MODEM_USERNAME, ref strId);
+            objIniInfo.ReadIni(IniInfo.KeyTable.STR_PRS300MODEM_PASSWORD, ref strPwd);
             
             using ( objIniInfo )
             {
@@ -647,7 +647,7 @@ namespace nsSvcMHttp
             strUsePrs300 = "false";
 
             IniInfo objInfo = new IniInfo();
-            objInfo.ReadIni(11, ref strUsePrs300);  //usePrs300に興味あり
+            objInfo.ReadIni(IniInfo.KeyTable.STR_PRS300MODEM_USEPOLLING, ref strUsePrs300);  //usePrs300に興味あり
 
             strUsePrs300 = strUsePrs300.ToLower();
 

@@ -31,7 +31,7 @@ namespace nsSvcMHttp
         public IpSecure()
         {
             m_arIpSecInfs = null;
-            m_nMode = 1;    // 許可
+            m_nMode = m_nMODE_Permit;
         }
 
 

@@ -155,7 +155,7 @@ namespace nsSvcMHttp
                 // IPテーブルの書き出し作成
                 pIniInfo = new IniInfo();
                 objIp = m_strIp;
-                pIniInfo.WriteIni(6, ref objIp);
+                pIniInfo.WriteIni(IniInfo.KeyTable.STR_SYSLOGD_FIRSTPPPIP, ref objIp);
                 pIniInfo.Dispose();
                 m_ntcIcon.Text = "MiniHttp\n" + m_strIp;
 

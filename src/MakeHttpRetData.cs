@@ -21,10 +21,10 @@ namespace nsSvcMHttp
 				p = new IniInfo();
 
 				m_strHttpDir = "";
-				bool b = p.ReadIni(0, ref m_strHttpDir);
+				bool b = p.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref m_strHttpDir);
 
 				m_strHttp_DefaultFile = "Top.htm";
-				b = p.ReadIni(1, ref m_strHttp_DefaultFile);
+				b = p.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref m_strHttp_DefaultFile);
 
 				m_pLogP = new LogP();
 

@@ -56,7 +56,7 @@ namespace nsSvcMHttp
 			// ###############
 			//		INIファイルを読む
 			// ###############
-			boolReadIni = iniinfo.ReadIni(2, ref objWk);
+			boolReadIni = iniinfo.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref objWk);
             iniinfo.Dispose();
             iniinfo = null;
 

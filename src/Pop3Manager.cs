@@ -524,11 +524,11 @@ namespace nsSvcMHttp
 			wkHostName = "localhost";
 			wkObj1 = null;
 			p3Ini = new IniInfo();
-			if(false == p3Ini.ReadIni(18,ref wkHostName)){
+			if(false == p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRNAME,ref wkHostName)){
 				if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
 				return GetSocket;
 			}
-			if(p3Ini.ReadIni(19,ref wkObj1) == false)
+			if(p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRPORT,ref wkObj1) == false)
 			{	
 				if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
 				if( wkObj1 is System.IDisposable ) ((System.IDisposable)wkObj1).Dispose();
@@ -1238,7 +1238,7 @@ namespace nsSvcMHttp
 
 			p3Ini = new IniInfo();
 			wkObj1 = (string) "anomous";
-			p3Ini.ReadIni(20,ref wkObj1);
+			p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_USER,ref wkObj1);
 			if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
 
 			sRetVal = wkObj1;
@@ -1252,7 +1252,7 @@ namespace nsSvcMHttp
 
 			p3Ini = new IniInfo();
 			wkObj1 = (string)"password";
-			p3Ini.ReadIni(21,ref wkObj1);
+			p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_PASSWORD,ref wkObj1);
 			if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
 
 			sRetVal = wkObj1;

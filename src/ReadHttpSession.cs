@@ -497,7 +497,7 @@ namespace nsSvcMHttp
 
 				if (HttpAttr.ContainsKey("GET "))
 				{
-					pHttpReq.RequestType = 1; //GET
+					pHttpReq.RequestType = HttpRequestData.REQUESTType_GET;
 
 					strwk0 = (string)HttpAttr["GET "];
 					wkp2 = strwk0.IndexOf(" HTTP");
@@ -512,7 +512,7 @@ namespace nsSvcMHttp
 					wkp = strwk0.IndexOf(".cgi");
 					if (wkp >= 0)
 					{
-						pHttpReq.RequestType = 3; //CGI
+						pHttpReq.RequestType = HttpRequestData.REQUESTType_CGI;
 
 						pHttpReq.CGI_Arg = strwk0.Substring(wkp + ".cgi".Length);
 					}
@@ -520,7 +520,7 @@ namespace nsSvcMHttp
 				else if (HttpAttr.ContainsKey("POST "))
 				{
 					//POSTの場合は後に続くデータをパース情報に入れる
-					pHttpReq.RequestType = 2; //POST
+					pHttpReq.RequestType = HttpRequestData.REQUESTType_POST;
 					strwk0 = (string)HttpAttr["POST "];
 					wkp1 = strwk0.IndexOf(" HTTP");
 					if (wkp1 > 0)
@@ -608,7 +608,7 @@ namespace nsSvcMHttp
 				}
 
 				// とりあえずデフォルトのブラウザ
-				pHttpReq.UserAppType = 3; //ELSE
+				pHttpReq.UserAppType = HttpRequestData.USERAPPTYPE_ELSE;
 				if (HttpAttr.ContainsKey("User-Agent:"))
 				{
 					// パーソナルかどうかの判定
@@ -617,12 +617,12 @@ namespace nsSvcMHttp
 
 					if (strwk0.IndexOf("Windows") != -1 || strwk0.IndexOf("Macintosh") != -1 || strwk0.IndexOf("UNIX") != -1)
 					{
-						pHttpReq.UserAppType = 1;
+						pHttpReq.UserAppType = HttpRequestData.USERAPPTYPE_PC;
 					}
 					else if (strwk0.IndexOf("DoCoMo") != -1)
 					{
 						// Nu2 docomo で使われている文字だが
-						pHttpReq.UserAppType = 2; //DOCOMO
+						pHttpReq.UserAppType = HttpRequestData.USERAPPTYPE_DOCOMO;
 
 					}
 				}

@@ -39,7 +39,7 @@ namespace nsSvcMHttp
 			m_strPppIp = "0.0.0.0" ;
 			
 			iniinfo = new IniInfo();
-			iniinfo.ReadIni(6 , ref m_strPppIp );
+			iniinfo.ReadIni(IniInfo.KeyTable.STR_SYSLOGD_FIRSTPPPIP , ref m_strPppIp );
 			iniinfo.Dispose() ;
 			iniinfo = null ;
 			
@@ -141,7 +141,7 @@ namespace nsSvcMHttp
 
 						iniinfo = new IniInfo();
 						object objWrite = m_strPppIp ;
-						iniinfo.WriteIni (6 , ref objWrite  );
+						iniinfo.WriteIni (IniInfo.KeyTable.STR_SYSLOGD_FIRSTPPPIP , ref objWrite  );
 						iniinfo.Dispose();
 
 						m_pLogP.LogWithDate("SyslogD  :PPPOE1 グローバルアドレス情報を更新しました。："  + m_strPppIp );

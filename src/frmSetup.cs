@@ -895,11 +895,11 @@ namespace nsSvcMHttp
             objIni = new IniInfo();
 
             object tempRefParam = txtHttp1_Dir.Text;
-            bool tempRefParam2 = objIni.WriteIni(0, ref tempRefParam);
+            bool tempRefParam2 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref tempRefParam);
             object tempRefParam3 = txtHttp1_DefaultFile.Text;
-            bool tempRefParam4 = objIni.WriteIni(1, ref tempRefParam3);
+            bool tempRefParam4 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref tempRefParam3);
             object tempRefParam5 = txtHttp1_Port.Text;
-            bool tempRefParam6 = objIni.WriteIni(2, ref tempRefParam5);
+            bool tempRefParam6 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref tempRefParam5);
             objIni.Dispose();
 
 			*blpRestart = true;
@@ -929,19 +929,19 @@ namespace nsSvcMHttp
 
             IniInfo objIni = new IniInfo();
             strIni = null;
-            blRet = objIni.ReadIni(0, ref strIni);
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref strIni);
             if (blRet)
                 txtHttp1_Dir.Text = (string)strIni.Clone();
             strIni = null;
-            blRet = objIni.ReadIni(1, ref strIni);
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref strIni);
             if (blRet)
                 txtHttp1_DefaultFile.Text = (string)strIni.Clone();
             strIni = null;
-            blRet = objIni.ReadIni(2, ref strIni);
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref strIni);
             if (blRet)
                 txtHttp1_Port.Text = (string)strIni.Clone();
             strIni = null;
-            blRet = objIni.ReadIni(7, ref strIni);
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_NV3MODEM_USEPOLLING, ref strIni);
             chkMailCmd_NttActive.Checked = (blRet && strIni.ToLower() == "true");
             strIni = null;
 
@@ -958,7 +958,7 @@ namespace nsSvcMHttp
             httpSecure httpSecinf = new httpSecure();
             httpSecinf.GetIni();
             int nMode = httpSecinf.GetDefaultMode();
-            if (nMode == 2)
+            if (nMode == IpSecure.m_nMODE_Deny)
                 chkHttp2_Deny.CheckState = CheckState.Checked;
             else
                 chkHttp2_Deny.CheckState = CheckState.Unchecked;
@@ -1131,13 +1131,13 @@ namespace nsSvcMHttp
             string strRet = null;
             strPort = null;
             objIni = new IniInfo();
-            blRet = objIni.ReadIni(2, ref strPort);
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref strPort);
             if (!blRet)
             {
                 strPort = "8080";
             }
             strIni = null;
-            blRet = objIni.ReadIni(6, ref strIni); // ipaddr
+            blRet = objIni.ReadIni(IniInfo.KeyTable.STR_SYSLOGD_FIRSTPPPIP, ref strIni); // ipaddr
             if (!blRet)
             {
                 strIni = "xx.xx.xx.xx";
@@ -1157,7 +1157,7 @@ namespace nsSvcMHttp
             strRet = null;
             strPort = null;
             objIni = new IniInfo();
-            bool blRet = objIni.ReadIni(2, ref strPort);
+            bool blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref strPort);
             if (!blRet)
             {
                 strPort = "8080";
@@ -1183,11 +1183,11 @@ namespace nsSvcMHttp
             }
             int nMode = 0;
             if ((lvwHttp2_Acl.Items[nSelIdx].Text == "許可"))
-                nMode = 1;
+                nMode = IpSecure.m_nMODE_Permit;
             else if ((lvwHttp2_Acl.Items[nSelIdx].Text == "禁止"))
-                nMode = 2;
+                nMode = IpSecure.m_nMODE_Deny;
             else
-                nMode = 0;
+                nMode = IpSecure.m_nMODE_None;
 
             ((frmHttp2Edit)m_frmHttp2Edit).SetCtrl(nSelIdx, nMode, lvwHttp2_Acl.Items[nSelIdx].SubItems[1].Text);
             ((Control)m_frmHttp2Edit).Visible = true;
@@ -1287,11 +1287,11 @@ namespace nsSvcMHttp
             }
             IniInfo objIni = new IniInfo();
             object objMode = chkHttp2_Deny.Checked ? "deny" : "permit";
-            objIni.WriteIni(3, ref objMode);
+            objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_MODE, ref objMode);
             object objDomains = strBuf.ToString();
-            objIni.WriteIni(4, ref objDomains);
+            objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_DOMAIN, ref objDomains);
             object objNtt = chkMailCmd_NttActive.Checked ? "true" : "false";
-            objIni.WriteIni(7, ref objNtt);
+            objIni.WriteIni(IniInfo.KeyTable.STR_NV3MODEM_USEPOLLING, ref objNtt);
             objIni.Dispose();
             m_blModified = false;
 

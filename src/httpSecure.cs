@@ -214,7 +214,7 @@ namespace nsSvcMHttp
 
                 pIniInfo = new IniInfo();
                 strRslt = "";
-                pIniInfo.ReadIni(3, ref strRslt);
+                pIniInfo.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_MODE, ref strRslt);
                 pIniInfo.Dispose();
 
                 return strRslt;
@@ -234,7 +234,7 @@ namespace nsSvcMHttp
 
                 pIniInfo = new IniInfo();
                 strRslt = "";
-                pIniInfo.ReadIni(4, ref strRslt);
+                pIniInfo.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_ACCEPT_DOMAIN, ref strRslt);
                 pIniInfo.Dispose();
 
                 return strRslt;
