@@ -19,10 +19,9 @@ namespace nsSvcMHttp
 			if(null != m_s) {
 				try {
 					m_s.Close();
-					if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+					m_s.Dispose();
 				} catch( System.Exception eWk2 ){
 					eWk1 = eWk2;
-					if( eWk1 is System.IDisposable ) ((System.IDisposable)eWk1).Dispose(); // デバッグ時のグレー対策用
 				}
 				m_s = null;
 			}
@@ -47,7 +46,7 @@ namespace nsSvcMHttp
 			s = CreateMailReadSocket();
 			if(null == s)
 			{
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				return blRetVal;
 			}
 			m_s = s;
@@ -58,9 +57,9 @@ namespace nsSvcMHttp
 			if(nWk1 < 0)
 			{
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarRcv = null;
 				return blRetVal;
 			}
@@ -94,9 +93,9 @@ namespace nsSvcMHttp
 			if(blBool1 == true)
 			{
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				return blRetVal;
 			}
 
@@ -119,9 +118,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::ConnectPop3 : USER 送信をしようとして全て送れずエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarSnd = null;
 				return blRetVal;
 			}
@@ -132,9 +131,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::ConnectPop3 : "+231+": USER xxx 後の Recive 呼び出しでエラー");
 				m_s.Close();
-				if( s is System.IDisposable ) ((System.IDisposable)s).Dispose();
+				s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarRcv = null;
 				return blRetVal;
 			}
@@ -154,9 +153,9 @@ namespace nsSvcMHttp
 			if(blBool1 == false)
 			{
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				return blRetVal;
 			}
 			byarSnd = new byte[5];
@@ -178,9 +177,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::ConnectPop3 : PASS xxx 送信をしようとして全て送れずエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarSnd = null;
 				return blRetVal;
 			}
@@ -191,9 +190,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::ConnectPop3 : OK sample-user is welcome here 受信時にエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarRcv = null;
 				return blRetVal;
 			}
@@ -206,12 +205,12 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::ConnectPop3 : PASS 送信後の受信データに \""+sUser+"\" が見つからないためエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				return blRetVal;
 			}
-			if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+			elogp.Dispose();
 
 			return true;
 		}
@@ -240,9 +239,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::GetListPop3 : LIST が全て送れずエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarSnd = null;
 				return false;
 			}
@@ -255,9 +254,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::GetListPop3 : LIST 送信後の受信待ちでタイムアウトエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarRcv = null;
 				return false;
 			}
@@ -279,9 +278,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::GetListPop3 : LIST 送信後の受信データ内に messages が無くてエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarRcv = null;
 				return false;
 			}
@@ -368,15 +367,15 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::GetListPop3 : LIST 送信後の受信データ内を精査して認識出来ない形式のためエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				EraseMailData();
 				nMailCnt = null;
 				nMailCnt = null;
 				return false;
 			}
-			if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+			elogp.Dispose();
 			return true;
 		}
 		public bool RcvPop3(int nMailNum)
@@ -389,13 +388,13 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::RcvPop3 : RcvRawMailInPop3 呼び出しでエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
 				return false;
 			}
 			elogp.LogOFWithDate(0,"Pop3Manager::RcvPop3 : "+842+": FormatMailDataCages() 呼び出し");
 			FormatMailDataCages(ref m_arMailDatas);
-			if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+			elogp.Dispose();
 
 			return true;
 		}
@@ -449,9 +448,9 @@ namespace nsSvcMHttp
 			{
 				elogp.LogOFWithDate(0,"Pop3Manager::CheckSvrMail : QUIT を送信しようとして全て送信出来ずエラー");
 				m_s.Close();
-				if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+				m_s.Dispose();
 				m_s = null;
-				if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+				elogp.Dispose();
 				byarSnd = null;
 				return blRetVal;
 			}
@@ -474,7 +473,7 @@ namespace nsSvcMHttp
 					elogp.LogOFWithDate(0,"Pop3Manager::CheckSvrMail : QUIT を送信後の受信データ内に"+sResWk1+"が見つからずエラー");
 					byarRcv = null;
 					m_s.Close();
-					if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+					m_s.Dispose();
 					m_s = null;
 					return blRetVal;
 				}
@@ -483,11 +482,10 @@ namespace nsSvcMHttp
 			try{
 				m_s.Close();
 			} catch (System.Exception eWk1){
-				if( eWk1 is System.IDisposable ) ((System.IDisposable)eWk1).Dispose(); 		// デバッグ時のグレー対策用
 			}
-			if( m_s is System.IDisposable ) ((System.IDisposable)m_s).Dispose();
+			m_s.Dispose();
 			m_s = null;
-			if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+			elogp.Dispose();
 
 			return true;
 		}
@@ -500,7 +498,7 @@ namespace nsSvcMHttp
 			{
 				for(nWk1=0;nWk1<m_arMailDatas.Length; nWk1++)
 				{
-					if( m_arMailDatas[nWk1] is System.IDisposable ) ((System.IDisposable)m_arMailDatas[nWk1]).Dispose();
+					m_arMailDatas[nWk1]?.Dispose();
 				}
 				m_arMailDatas = null;
 			}
@@ -525,13 +523,12 @@ namespace nsSvcMHttp
 			wkObj1 = null;
 			p3Ini = new IniInfo();
 			if(false == p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRNAME,ref wkHostName)){
-				if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
+				p3Ini.Dispose();
 				return GetSocket;
 			}
 			if(p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRPORT,ref wkObj1) == false)
 			{	
-				if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
-				if( wkObj1 is System.IDisposable ) ((System.IDisposable)wkObj1).Dispose();
+				p3Ini.Dispose();
 				return GetSocket;
 			}
 			try
@@ -559,9 +556,7 @@ namespace nsSvcMHttp
 					wkSock.Connect(point);
 				} catch(System.Exception excpWk ) {
 					excp = excpWk;	// デバッグ時のグレー回避
-					if( wkDnsEntry is System.IDisposable ) ((System.IDisposable)wkDnsEntry).Dispose();
-					if( point is System.IDisposable ) ((System.IDisposable)point).Dispose();
-					if( wkSock is System.IDisposable ) ((System.IDisposable)wkSock).Dispose();
+					wkSock.Dispose();
 					continue;	// 次のアドレスを試す (全て駄目なら下で null を返す)
 				}
 				if(true == wkSock.Connected)
@@ -572,14 +567,11 @@ namespace nsSvcMHttp
 			}
 			if(GetSocket == null)
 			{
-				if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
-				if( wkObj1 is System.IDisposable ) ((System.IDisposable)wkObj1).Dispose();
+				p3Ini.Dispose();
 				return GetSocket;
 			}
-			int nM = 1000;
-			GetSocket.ReceiveTimeout = nM;
-			if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
-			if( wkObj1 is System.IDisposable ) ((System.IDisposable)wkObj1).Dispose();
+			GetSocket.ReceiveTimeout = 1000;
+			p3Ini.Dispose();
 
 			return GetSocket;
 		}
@@ -715,7 +707,7 @@ namespace nsSvcMHttp
 					nWk++;
 					int nWSec;
 					nWSec = 0;
-					while(byarWk[nWk] != (int)' ')
+					while(byarWk[nWk] != ' ')
 					{
 						nWSec *= 10;
 						nWSec += (byarWk[nWk] - (byte)'0');
@@ -723,7 +715,7 @@ namespace nsSvcMHttp
 					}
 					nWk++;
 					dWk1 = new System.DateTime(nWYear,nWk3,nWMonDay,nWHour,nWMin,nWSec);
-					MailDat.m_dteDate = (System.ValueType)dWk1;
+					MailDat.m_dteDate = dWk1;
 				}
 				sWk1 = "Content-Type: ";
 				if(MailDat.m_srtAttr.Contains(sWk1) == true)
@@ -762,7 +754,6 @@ namespace nsSvcMHttp
 							MailDat.m_strData = System.Text.Encoding.GetEncoding(sWk3).GetString(byarWk);
 							byarWk = null;
 						} catch(System.Exception eWk1){
-							if( eWk1 is System.IDisposable ) ((System.IDisposable)eWk1).Dispose(); 		// デバッグ時のグレー対策用
 						}
 					}
 				} else {
@@ -777,11 +768,10 @@ namespace nsSvcMHttp
 						MailDat.m_strData = System.Text.Encoding.GetEncoding("iso-2022-jp").GetString(byarWk);
 						byarWk = null;
 					} catch(System.Exception eWk2){
-						if( eWk2 is System.IDisposable ) ((System.IDisposable)eWk2).Dispose(); 		// デバッグ時のグレー対策用
 					}
 				}
 			}
-			if( MimeConv is System.IDisposable ) ((System.IDisposable)MimeConv).Dispose();
+			MimeConv.Dispose();
 			return blRetVal;
 		}
 		private int RcvDataInPop3(ref byte[] byarRcv, int nTimeOut, bool blDotEnd)
@@ -817,10 +807,8 @@ namespace nsSvcMHttp
 							  )&&(nRetCode == 0))
 							{
 								byarWk3 = null;
-								if( sockEx is System.IDisposable ) ((System.IDisposable)sockEx).Dispose();
 								continue;
 							}
-							if( sockEx is System.IDisposable ) ((System.IDisposable)sockEx).Dispose();
 							byarWk3 = null;
 							nRetCode = -1;
 							break;
@@ -828,7 +816,6 @@ namespace nsSvcMHttp
 						catch(System.Exception ex)
 						{
 							byarWk3 = null;
-							if( ex is System.IDisposable ) ((System.IDisposable)ex).Dispose();
 							nRetCode = -1;
 							break;
 						}
@@ -856,9 +843,7 @@ namespace nsSvcMHttp
 								}
 						}
 				}
-			int nWk3;
-			nWk3 = nRetCode;
-			return nWk3;
+			return nRetCode;
 		}
 		private int RcvDataInPop3MainData(int nSize, ref byte[] byarRcv, int nTimeOut)
 		{
@@ -900,10 +885,8 @@ namespace nsSvcMHttp
 							)&&(nRetCode == 0))
 						{
 							byarWk3 = null;
-							if( sockEx is System.IDisposable ) ((System.IDisposable)sockEx).Dispose();
 							continue;
 						}
-						if( sockEx is System.IDisposable ) ((System.IDisposable)sockEx).Dispose();
 						byarWk3 = null;
 						nRetCode = -1;
 						break;
@@ -911,7 +894,6 @@ namespace nsSvcMHttp
 					catch(System.Exception ex)
 					{
 						byarWk3 = null;
-						if( ex is System.IDisposable ) ((System.IDisposable)ex).Dispose();
 						nRetCode = -1;
 						break;
 					}
@@ -931,11 +913,9 @@ namespace nsSvcMHttp
 					byarWk3 = null;
 					break;
 				}
-			int nWk3;
 			byarWk3 = null; // デバッグ時のグレー対策
 			byarWk4 = null;
-			nWk3 = nRetCode;
-			return nWk3;
+			return nRetCode;
 		}
 		private bool RcvRawMailInPop3(int nMaxMsgNo)
 		{
@@ -1024,7 +1004,7 @@ namespace nsSvcMHttp
 							break;
 						}
 						nMailSize *= 10;
-						nMailSize += (int)(byarWk3[nCurPos] - '0');
+						nMailSize += byarWk3[nCurPos] - '0';
 						nCurPos++;
 					}
 					if(nCurPos + 8 >= byarWk3.Length)
@@ -1226,7 +1206,7 @@ namespace nsSvcMHttp
 			{
 				return false;
 			}
-			if( elogp is System.IDisposable ) ((System.IDisposable)elogp).Dispose();
+			elogp.Dispose();
 
 			return true;
 		}
@@ -1234,29 +1214,25 @@ namespace nsSvcMHttp
 		{
 			IniInfo p3Ini = null;
 			string wkObj1 = null;
-			string sRetVal = String.Empty;
 
 			p3Ini = new IniInfo();
-			wkObj1 = (string) "anomous";
+			wkObj1 = "anomous";
 			p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_USER,ref wkObj1);
-			if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
+			p3Ini.Dispose();
 
-			sRetVal = wkObj1;
-			return sRetVal;
+			return wkObj1;
 		}
 		private string GetPasswordFromIni()
 		{
 			IniInfo p3Ini  = null;
 			string wkObj1 = null;
-			string sRetVal = String.Empty;
 
 			p3Ini = new IniInfo();
-			wkObj1 = (string)"password";
+			wkObj1 = "password";
 			p3Ini.ReadIni(IniInfo.KeyTable.STR_MAILMANAGE_POLLMAILSVR_PASSWORD,ref wkObj1);
-			if( p3Ini is System.IDisposable ) ((System.IDisposable)p3Ini).Dispose();
+			p3Ini.Dispose();
 
-			sRetVal = wkObj1;
-			return sRetVal;
+			return wkObj1;
 		}
 
 		#region IDisposable メンバ
