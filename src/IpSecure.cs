@@ -39,11 +39,6 @@ namespace nsSvcMHttp
         {
             if (m_arIpSecInfs != null)
             {
-                IDisposable disp = m_arIpSecInfs as IDisposable;
-                if (disp != null)
-                {
-                    disp.Dispose();
-                }
                 m_arIpSecInfs = null;
             }
         }
@@ -73,16 +68,6 @@ namespace nsSvcMHttp
                 m_nMode = IpSecure.m_nMODE_Deny;
             }
             strData = GetIni_KeyName();
-
-            // メモリ解放
-            if (m_arIpSecInfs != null)
-            {
-                IDisposable disp = m_arIpSecInfs as IDisposable;
-                if (disp != null)
-                {
-                    disp.Dispose();
-                }
-            }
 
             m_arIpSecInfs = new ArrayList();
 

@@ -129,8 +129,6 @@ listip;	// ＩＰ情報
 				listip.Add(redix);
 			}
 
-			IDisposable p = listip as IDisposable;
-			if (p != null) p.Dispose();
 			byarwk = null;
 
 			// ドメイン判定

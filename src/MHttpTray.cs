@@ -121,9 +121,9 @@ namespace nsSvcMHttp
             menuContext = m_ntcIcon.ContextMenu;
             menuContext.MenuItems.Clear();
             m_ntcIcon.ContextMenu = null;
-            ((IDisposable)(menuContext)).Dispose();
+            menuContext.Dispose();
             menuContext = null;
-            ((IDisposable)(m_ntcIcon)).Dispose();
+            m_ntcIcon.Dispose();
             m_ntcIcon = null;
             if (m_strIp != null)
             {
@@ -131,7 +131,7 @@ namespace nsSvcMHttp
             }
 
 
-            ((IDisposable)(m_pLogP)).Dispose();
+            m_pLogP.Dispose();
             m_pLogP = null;
         }
 
@@ -228,7 +228,7 @@ namespace nsSvcMHttp
                 sc = new ServiceController("MT Service テストですよ");
                 if (sc.ServiceName == "")
                 {
-                    ((IDisposable)(sc)).Dispose();
+                    sc.Dispose();
                     throw new Exception();
                 }
                 if (sc.Status == ServiceControllerStatus.Running)
@@ -240,11 +240,11 @@ namespace nsSvcMHttp
             {
                 if (sc != null)
                 {
-                    ((IDisposable)(sc)).Dispose();
+                    sc.Dispose();
                 }
                 return;
             }
-            ((IDisposable)(sc)).Dispose();
+            sc.Dispose();
         }
         private void ClickLog(object sender, System.EventArgs e)
         {

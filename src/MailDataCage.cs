@@ -33,15 +33,6 @@ namespace nsSvcMHttp
 		{
 			if(m_srtAttr != null)
 			{
-				IDisposable pMemIDisposable;
-				pMemIDisposable = m_srtAttr as IDisposable;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
-			}
-			if(m_srtAttr != null)
-			{
 				m_strarReciver = null;
 			}
 			if(m_srtAttr != null)

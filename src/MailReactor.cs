@@ -48,23 +48,14 @@ namespace nsSvcMHttp
 		private void ReleaseResources()
 		{
 			ExitMailReactor();
-			IDisposable		pMemIDisposable;
 			if(m_pMSecure != null)
 			{
-				pMemIDisposable = m_pMSecure;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
+				m_pMSecure.Dispose();
 				m_pMSecure = null;
 			}
 			if(m_pLogP != null)
 			{
-				pMemIDisposable = m_pLogP;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
+				m_pLogP.Dispose();
 				m_pLogP = null;
 			}
 		}
@@ -86,7 +77,7 @@ namespace nsSvcMHttp
 		{
 			if(m_pMSecure != null)
 			{
-				((IDisposable)m_pMSecure).Dispose();
+				m_pMSecure.Dispose();
 				m_pMSecure = null;
 			}
 			if(m_Thread_MailPolling != null)
@@ -131,15 +122,9 @@ namespace nsSvcMHttp
 					catch(Exception e2)
 					{
 						e = e2;
-						IDisposable		pMemIDisposable = e as IDisposable;
-						if(pMemIDisposable != null)
-						{
-							pMemIDisposable.Dispose();
-						}
 						dblPrsValue = 300;
 					}
-					DateTime	dteR = new DateTime(m_dteLastPolling.Ticks);
-					dte = dteR;
+					dte = m_dteLastPolling;
 					dte = dte.AddSeconds(dblPrsValue);
 					DateTime	dteNow;
 					dteNow = DateTime.Now;
@@ -152,7 +137,7 @@ namespace nsSvcMHttp
 				{
 					if(pIni != null)
 					{
-						((IDisposable)pIni).Dispose();
+						pIni.Dispose();
 					}
 				}
 			}
@@ -257,7 +242,7 @@ namespace nsSvcMHttp
 			{
 				if(pIni != null)
 				{
-					((IDisposable)pIni).Dispose();
+					pIni.Dispose();
 				}
 			}
 			return strReth;
@@ -303,11 +288,6 @@ namespace nsSvcMHttp
 				Console.WriteLine("MailReactor::PoleMailSvrThreadMain : ChkPollMSvr() 内でランタイムエラー発生");
 				m_pLogP.LogOFWithDate(0 , "MailReactor::PoleMailSvrThreadMain : ChkPollMSvr() 内でランタイムエラー発生" + e.StackTrace + " : " + e.Message);
 				bolReth = false;
-				IDisposable		pMemIDisposable = e as IDisposable;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
 			}
 			if(bolReth == false)
 			{
@@ -371,16 +351,11 @@ namespace nsSvcMHttp
 						{
 							pMMTray = new MHttpTray();
 							pMMTray.AddMessage(strDel);
-							((IDisposable)pMMTray).Dispose();
+							pMMTray.Dispose();
 						}
 						catch(Exception e2)
 						{
 							e = e2;
-							IDisposable		pMemIDisposable = e as IDisposable;
-							if(pMemIDisposable != null)
-							{
-								pMemIDisposable.Dispose();
-							}
 						}
 						arrDelNoList.RemoveAt(i);
 						i--;
@@ -417,27 +392,10 @@ namespace nsSvcMHttp
 					}
 				}
 			}
-			for(i = 0 ; i < arrDelNoList.Count ; i++)
-			{
-				IDisposable		pMemIDisposable;
-				pMemIDisposable = arrDelNoList[i] as IDisposable;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
-			}
-			{
-				IDisposable		pMemIDisposable;
-				pMemIDisposable = arrDelNoList as IDisposable;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
-			}
 			if(bolErrHitNow == bolErr)
 			{
 				pMPop3.m_s.Close();
-				((IDisposable)pMPop3.m_s).Dispose();
+				pMPop3.m_s.Dispose();
 				pMPop3.m_s = null;
 				pMPop3.EraseMailData();
 				return bolReth;
@@ -447,14 +405,7 @@ namespace nsSvcMHttp
 			{
 				return bolReth;
 			}
-			{
-				IDisposable	pMemIDisposable;
-				pMemIDisposable = (IDisposable)pMPop3;
-				if(pMemIDisposable != null)
-				{
-					pMemIDisposable.Dispose();
-				}
-			}
+			pMPop3.Dispose();
 			bolReth = true;
 			return bolReth;
 		}

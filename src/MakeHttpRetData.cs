@@ -29,7 +29,7 @@ namespace nsSvcMHttp
 				m_pLogP = new LogP();
 
 				// リソースの解放
-				if (p != null) ((IDisposable)p).Dispose();
+				if (p != null) p.Dispose();
 			}
 		}
 
@@ -45,7 +45,7 @@ namespace nsSvcMHttp
 				m_strHttp_DefaultFile = null;
 			}
 
-			if (m_pLogP != null) ((IDisposable)m_pLogP).Dispose();
+			if (m_pLogP != null) m_pLogP.Dispose();
 			m_pLogP = null;
 
 		}
@@ -114,7 +114,7 @@ namespace nsSvcMHttp
 
 			pMsg = new MHttpTray();
 			pMsg.AddMessage(strWk);
-			if (pMsg != null) ((IDisposable)pMsg).Dispose();
+			if (pMsg != null) pMsg.Dispose();
 			pMsg = null;
 		}
 

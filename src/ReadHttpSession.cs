@@ -305,7 +305,7 @@ namespace nsSvcMHttp
 									PerEnc enc = new PerEnc();
 									wk3 = enc.GetPerEnc(byarPart);
 									byarPart = null;
-									if (enc != null) ((IDisposable)enc).Dispose();
+									if (enc != null) enc.Dispose();
 									wkp1 = ArrayCmp.ByteFind(byarRcv, wkp1, byarContentTypeTag);
 									if (wkp1 < 0)
 									{
@@ -506,7 +506,7 @@ namespace nsSvcMHttp
 
 					perenc1 = new PerEnc();
 					pHttpReq.GET_FileName = perenc1.GetPerEncUTF8(strwk0);
-					if (perenc1 != null) ((IDisposable)perenc1).Dispose();
+					if (perenc1 != null) perenc1.Dispose();
 
 					// CGI処理（"cgi"があれば取り除く？）
 					wkp = strwk0.IndexOf(".cgi");

@@ -41,7 +41,7 @@ namespace nsSvcMHttp
 			m_pLogP.ExitLogP();
 			if(m_pLogP != null)
 			{
-				((IDisposable)m_pLogP).Dispose();
+				m_pLogP.Dispose();
 			}
 			m_pLogP = null;
 		}
@@ -66,11 +66,6 @@ namespace nsSvcMHttp
 			 * サービスの終了処理を指定します。
 			*/
 			m_ThrMHttp.ExitTcpThread();
-			IDisposable		pMemIDisposable = m_ThrMHttp as IDisposable;
-			if(pMemIDisposable != null)
-			{
-				pMemIDisposable.Dispose();
-			}
 			m_pLogP.LogWithDate("サービス終了");
 		}
 
@@ -86,7 +81,7 @@ namespace nsSvcMHttp
 			{
 				if(pIni != null)
 				{
-					((IDisposable)pIni).Dispose();
+					pIni.Dispose();
 				}
 				bolReth = false;
 				return bolReth;
@@ -102,7 +97,7 @@ namespace nsSvcMHttp
 			}
 			if(pIni != null)
 			{
-				((IDisposable)pIni).Dispose();
+				pIni.Dispose();
 			}
 			return bolReth;
 		}

@@ -43,27 +43,27 @@ namespace nsSvcMHttp
 
 			if(m_pMiniHttp != null)
 			{
-				((IDisposable)m_pMiniHttp).Dispose();
+				m_pMiniHttp.Dispose();
 			}
 			m_pMiniHttp = null;
 			if(m_pSyslogd != null)
 			{
-				((IDisposable)m_pSyslogd).Dispose();
+				m_pSyslogd.Dispose();
 			}
 			m_pSyslogd = null;
 			if(m_pMailReactor != null)
 			{
-				((IDisposable)m_pMailReactor).Dispose();
+				m_pMailReactor.Dispose();
 			}
 			m_pMailReactor = null;
 			if(m_pMHttpTray != null)
 			{
-				((IDisposable)m_pMHttpTray).Dispose();
+				m_pMHttpTray.Dispose();
 			}
 			m_pMHttpTray = null;
 			if(m_pIPGetBrowse != null)
 			{
-				((IDisposable)m_pIPGetBrowse).Dispose();
+				m_pIPGetBrowse.Dispose();
 			}
 			m_pIPGetBrowse = null;
 		}
