@@ -276,7 +276,7 @@ namespace nsSvcMHttp
 		public void SetTimerContentsRcv()
 		{
 			m_dteRcvLast = DateTime.Now;
-			m_dteRcvLast = m_dteRcvLast.AddSeconds((double)30);
+			m_dteRcvLast = m_dteRcvLast.AddSeconds(30);
 		}
 
 		public void DelTimerContentsRcv()

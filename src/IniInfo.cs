@@ -16,7 +16,7 @@ namespace nsSvcMHttp
             int i, j0;
 
 
-            j0 = (int)KeyTable.STR_INI_MAX;
+            j0 = KeyTable.STR_INI_MAX;
 
             m_clsarKeySecInfo = new clsKeyAndSecs[j0];
             for(int j1 = 0; j1 < m_clsarKeySecInfo.Length; j1 = j1 + 1)
@@ -25,102 +25,102 @@ namespace nsSvcMHttp
             }
 
             //[AppInfo]
-            i = (int)KeyTable.STR_HTTPFILE_TOPDIR;
+            i = KeyTable.STR_HTTPFILE_TOPDIR;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpTopDir";
-            i = (int)KeyTable.STR_HTTPFILE_DEFAULTNAME;
+            i = KeyTable.STR_HTTPFILE_DEFAULTNAME;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpDefaultFileName";
-            i = (int)KeyTable.STR_HTTPFILE_PORT;
+            i = KeyTable.STR_HTTPFILE_PORT;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpPort";
-            i = (int)KeyTable.STR_HTTPFILE_ACCEPT_MODE;
+            i = KeyTable.STR_HTTPFILE_ACCEPT_MODE;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpAcceptPermitMode";
-            i = (int)KeyTable.STR_HTTPFILE_ACCEPT_DOMAIN;
+            i = KeyTable.STR_HTTPFILE_ACCEPT_DOMAIN;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpAcceptDomains";
-            i = (int)KeyTable.STR_HTTPFILE_UPLOADDIR;
+            i = KeyTable.STR_HTTPFILE_UPLOADDIR;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "HttpUploadDir";
 
-            i = (int)KeyTable.STR_SYSLOGD_FIRSTPPPIP;
+            i = KeyTable.STR_SYSLOGD_FIRSTPPPIP;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "SyslogFirstPppIpAddress";
 
-            i = (int)KeyTable.STR_NV3MODEM_USEPOLLING;
+            i = KeyTable.STR_NV3MODEM_USEPOLLING;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "NV3Modem_IpAskEnable";
-            i = (int)KeyTable.STR_NV3MODEM_IPADDRESS;
+            i = KeyTable.STR_NV3MODEM_IPADDRESS;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "NV3Modem_IpAddress";
-            i = (int)KeyTable.STR_NV3MODEM_USERNAME;
+            i = KeyTable.STR_NV3MODEM_USERNAME;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "NV3Modem_UserName";
-            i = (int)KeyTable.STR_NV3MODEM_PASSWORD;
+            i = KeyTable.STR_NV3MODEM_PASSWORD;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "NV3Modem_Password";
 
-            i = (int)KeyTable.STR_PRS300MODEM_USEPOLLING;
+            i = KeyTable.STR_PRS300MODEM_USEPOLLING;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "PRS300Modem_IpAskEnable";
-            i = (int)KeyTable.STR_PRS300MODEM_IPADDRESS;
+            i = KeyTable.STR_PRS300MODEM_IPADDRESS;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "PRS300Modem_IpAddress";
-            i = (int)KeyTable.STR_PRS300MODEM_USERNAME;
+            i = KeyTable.STR_PRS300MODEM_USERNAME;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "PRS300Modem_UserName";
-            i = (int)KeyTable.STR_PRS300MODEM_PASSWORD;
+            i = KeyTable.STR_PRS300MODEM_PASSWORD;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "PRS300Modem_Password";
 
-            i = (int)KeyTable.STR_EXEFILE_PERMIT;
+            i = KeyTable.STR_EXEFILE_PERMIT;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "ExeFilePermit";
-            i = (int)KeyTable.STR_EXEFILE_PERMITFILENAMEPART;
+            i = KeyTable.STR_EXEFILE_PERMITFILENAMEPART;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "ExeFilePermitNamePart";
 
-            i = (int)KeyTable.STR_MAILMANAGE_PO3POLLINGTIME_SEC;
+            i = KeyTable.STR_MAILMANAGE_PO3POLLINGTIME_SEC;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "Pop3PollingIntervalSEC";
 
-            i = (int)KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRNAME;
+            i = KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRNAME;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailWatch_WatchPop3ServerName";
-            i = (int)KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRPORT;
+            i = KeyTable.STR_MAILMANAGE_POLLMAILSVR_SVRPORT;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailWatch_WatchPop3ServerPort";
-            i = (int)KeyTable.STR_MAILMANAGE_POLLMAILSVR_USER;
+            i = KeyTable.STR_MAILMANAGE_POLLMAILSVR_USER;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailWatch_WatchPop3UserName";
-            i = (int)KeyTable.STR_MAILMANAGE_POLLMAILSVR_PASSWORD;
+            i = KeyTable.STR_MAILMANAGE_POLLMAILSVR_PASSWORD;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailWatch_WatchPop3Password";
 
-            i = (int)KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_SVRNAME;
+            i = KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_SVRNAME;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailReturn_SMTPServerName";
-            i = (int)KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_SVRPORT;
+            i = KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_SVRPORT;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailReturn_SMTPServerPort";
-            i = (int)KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_MAILADDRESS;
+            i = KeyTable.STR_MAILMANAGE_RETURN_MAILSVR_MAILADDRESS;
             m_clsarKeySecInfo[i].strSection = "AppInfo";
             m_clsarKeySecInfo[i].strKey = "MailReturn_SMTPMailAddress";
 
             //[MailCommand]
-            i = (int)KeyTable.STR_MAILCMD_MAILREACT_GETURL_SUBJECT;
+            i = KeyTable.STR_MAILCMD_MAILREACT_GETURL_SUBJECT;
             m_clsarKeySecInfo[i].strSection = "MailCommand";
             m_clsarKeySecInfo[i].strKey = "CMD_GetHttpUrl_Subject";
-            i = (int)KeyTable.STR_MAILCMD_MAILREACT_PERMIT_MODE;
+            i = KeyTable.STR_MAILCMD_MAILREACT_PERMIT_MODE;
             m_clsarKeySecInfo[i].strSection = "MailCommand";
             m_clsarKeySecInfo[i].strKey = "PermitMode";
-            i = (int)KeyTable.STR_MAILCMD_MAILREACT_PERMIT_DOMAIN;
+            i = KeyTable.STR_MAILCMD_MAILREACT_PERMIT_DOMAIN;
             m_clsarKeySecInfo[i].strSection = "MailCommand";
             m_clsarKeySecInfo[i].strKey = "AccessDomains";
 
             //[Debug]
-            i = (int)KeyTable.STR_DEBUG_DEBUGOUPUT;
+            i = KeyTable.STR_DEBUG_DEBUGOUPUT;
             m_clsarKeySecInfo[i].strSection = "Debug";
             m_clsarKeySecInfo[i].strKey = "DebugLogOutput";
 

@@ -64,7 +64,7 @@ namespace nsSvcMHttp
                                        //   閉じずその場で再起動するようにする
                                        //   ため。
         private System.Windows.Forms.ListView lvwHttp2_Acl;
-        private Object  m_frmHttp2Edit;
+        private frmHttp2Edit m_frmHttp2Edit;
         private System.Windows.Forms.Button cmdHttp2_Del;
         private System.Windows.Forms.Button cmdHttp2_New;
         private System.Windows.Forms.Button cmdHttp2_Down;
@@ -894,12 +894,12 @@ namespace nsSvcMHttp
 
             objIni = new IniInfo();
 
-            object tempRefParam = txtHttp1_Dir.Text;
-            bool tempRefParam2 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref tempRefParam);
-            object tempRefParam3 = txtHttp1_DefaultFile.Text;
-            bool tempRefParam4 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref tempRefParam3);
-            object tempRefParam5 = txtHttp1_Port.Text;
-            bool tempRefParam6 = objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref tempRefParam5);
+            object objDir = txtHttp1_Dir.Text;
+            objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref objDir);
+            object objDefaultFile = txtHttp1_DefaultFile.Text;
+            objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref objDefaultFile);
+            object objPort = txtHttp1_Port.Text;
+            objIni.WriteIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref objPort);
             objIni.Dispose();
 
 			*blpRestart = true;
@@ -931,15 +931,15 @@ namespace nsSvcMHttp
             strIni = null;
             blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_TOPDIR, ref strIni);
             if (blRet)
-                txtHttp1_Dir.Text = (string)strIni.Clone();
+                txtHttp1_Dir.Text = strIni;
             strIni = null;
             blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_DEFAULTNAME, ref strIni);
             if (blRet)
-                txtHttp1_DefaultFile.Text = (string)strIni.Clone();
+                txtHttp1_DefaultFile.Text = strIni;
             strIni = null;
             blRet = objIni.ReadIni(IniInfo.KeyTable.STR_HTTPFILE_PORT, ref strIni);
             if (blRet)
-                txtHttp1_Port.Text = (string)strIni.Clone();
+                txtHttp1_Port.Text = strIni;
             strIni = null;
             blRet = objIni.ReadIni(IniInfo.KeyTable.STR_NV3MODEM_USEPOLLING, ref strIni);
             chkMailCmd_NttActive.Checked = (blRet && strIni.ToLower() == "true");
@@ -971,16 +971,14 @@ namespace nsSvcMHttp
             lvwHttp2_Acl.Columns[1].Width = 300;
             ArrayList alIpsec = httpSecinf.GetAcl();
             {
-                var withBlock = lvwHttp2_Acl;
                 IpSecureInf inf = null;
                 for (int i = 0; i < alIpsec.Count; i++)
                 {
                     inf = (IpSecureInf)alIpsec[i];
                     objLvw = new ListViewItem();
                     {
-                        var withBlock1 = objLvw;
-                        withBlock1.SubItems.Clear();
-                        withBlock1.Checked = false;
+                        objLvw.SubItems.Clear();
+                        objLvw.Checked = false;
 
                         strMode = null;
                         switch (inf.m_nPermitMode)
@@ -995,7 +993,7 @@ namespace nsSvcMHttp
                                 strMode = "禁止";
                                 break;
                         }
-                        withBlock1.SubItems[0].Text = strMode;
+                        objLvw.SubItems[0].Text = strMode;
                     }
                     if (inf.IsHaveIp())
                     {
@@ -1007,7 +1005,7 @@ namespace nsSvcMHttp
                         strBuf.AppendFormat("{0}.", inf.m_byarIp[2]);
                         strBuf.AppendFormat("{0}", inf.m_byarIp[3]);
                         strBuf.AppendFormat("/{0}", inf.RetNetMask());
-                        strIp = Convert.ToString(strBuf.ToString());
+                        strIp = strBuf.ToString();
                         objLvw.SubItems.Add(strIp);
                     }
                     else
@@ -1019,7 +1017,7 @@ namespace nsSvcMHttp
 
 
 
-                    withBlock.Items.Add(objLvw);
+                    lvwHttp2_Acl.Items.Add(objLvw);
                 }
             }
             httpSecinf.Dispose();
@@ -1179,7 +1177,7 @@ namespace nsSvcMHttp
             if (m_frmHttp2Edit == null)
             {
                 m_frmHttp2Edit = new frmHttp2Edit();
-                ((frmHttp2Edit)m_frmHttp2Edit).SetParentForm(this);
+                m_frmHttp2Edit.SetParentForm(this);
             }
             int nMode = 0;
             if ((lvwHttp2_Acl.Items[nSelIdx].Text == "許可"))
@@ -1189,8 +1187,8 @@ namespace nsSvcMHttp
             else
                 nMode = IpSecure.m_nMODE_None;
 
-            ((frmHttp2Edit)m_frmHttp2Edit).SetCtrl(nSelIdx, nMode, lvwHttp2_Acl.Items[nSelIdx].SubItems[1].Text);
-            ((Control)m_frmHttp2Edit).Visible = true;
+            m_frmHttp2Edit.SetCtrl(nSelIdx, nMode, lvwHttp2_Acl.Items[nSelIdx].SubItems[1].Text);
+            m_frmHttp2Edit.Visible = true;
         }
 
         public void SetlvwHttp2_Acl(int nIndex, int nMode, string strIpOrDomain)
@@ -1351,8 +1349,8 @@ namespace nsSvcMHttp
         {
             if (m_frmHttp2Edit != null)
             {
-                ((Form)m_frmHttp2Edit).Close();
-                ((IDisposable)m_frmHttp2Edit).Dispose();
+                m_frmHttp2Edit.Close();
+                m_frmHttp2Edit.Dispose();
                 m_frmHttp2Edit = null;
             }
             e.Cancel = false;
@@ -1391,7 +1389,7 @@ namespace nsSvcMHttp
             pt.Y = pt.Y - lvwHttp2_Acl.Top;
             pt.X = pt.X - lvwHttp2_Acl.Left;
 
-            nFontHeight = (int)((int)lvwHttp2_Acl.Font.Size * (2));
+            nFontHeight = (int)lvwHttp2_Acl.Font.Size * 2;
             if (lvwHttp2_Acl.SelectedIndices.Count > 0)
                 nFontHeight = lvwHttp2_Acl.TopItem.Bounds.Top;
             pt.Y = (int)(pt.Y - (nFontHeight + 4.0));
@@ -1401,8 +1399,8 @@ namespace nsSvcMHttp
 			{
 				int nTop = 0;
 				int nBottom = 0;
-				nTop = (int)lvwHttp2_Acl.Items[nIdx1].Bounds.Top;
-				nBottom = (int)lvwHttp2_Acl.Items[nIdx1].Bounds.Top + lvwHttp2_Acl.Items[nIdx1].Bounds.Height;
+				nTop = lvwHttp2_Acl.Items[nIdx1].Bounds.Top;
+				nBottom = lvwHttp2_Acl.Items[nIdx1].Bounds.Top + lvwHttp2_Acl.Items[nIdx1].Bounds.Height;
 				if ((pt.Y >= nTop && pt.Y <= nBottom))
 				{
 					nIdx = nIdx1;
