@@ -202,14 +202,12 @@ namespace nsSvcMHttp
 
         public static bool UseFirstPrs300()
         {
-            bool blRet = m_blFirstUsePrs300;
-            return blRet;
+            return m_blFirstUsePrs300;
         }
 
         public static bool IpGot()
         {
-            bool blRet = (m_strIpStr != null);
-            return blRet;
+            return (m_strIpStr != null);
         }
         #endregion
         #region private処理
@@ -217,11 +215,10 @@ namespace nsSvcMHttp
         private Socket CreateSocket( string strHostName)
         {
             Socket scRet;
-            String sName= string.Copy(strHostName);
             IPHostEntry objHost = null;
             try
             {
-                objHost= Dns.GetHostEntry( sName );
+                objHost= Dns.GetHostEntry( strHostName );
             }
             catch(Exception)
             {
@@ -999,15 +996,7 @@ namespace nsSvcMHttp
             /// <returns></returns>
             public bool IsSendErr()
             {
-                int nEr=0;
-                if( this.m_nSendState== enmSendStatus.SEND_ERR)
-                {
-                    nEr=1;
-                }
-                
-                bool blRet=false;        
-                blRet= ( nEr==1);
-                return blRet;
+                return ( this.m_nSendState== enmSendStatus.SEND_ERR);
             }
 
 
@@ -1057,15 +1046,7 @@ namespace nsSvcMHttp
             /// <returns></returns>
             public bool IsRcvErr()
             {
-                int nEr=0;
-                if( this.m_nRcvState == enmRcvStatus.RCV_ERR)
-                {
-                    nEr=1;
-                }
-                
-                bool blRet=false;        
-                blRet= ( nEr==1);
-                return blRet;
+                return ( this.m_nRcvState == enmRcvStatus.RCV_ERR);
             }
 
             /// <summary>
@@ -1075,8 +1056,7 @@ namespace nsSvcMHttp
             {
                 get
                 {
-                    int nRet = m_nRcvCount;
-                    return nRet;
+                    return m_nRcvCount;
                 }
                 set
                 {
@@ -1093,8 +1073,7 @@ namespace nsSvcMHttp
             {
                 get
                 {
-                    int nRet = this.m_byarRcvData.Length;
-                    return nRet;
+                    return this.m_byarRcvData.Length;
                 }
             }
 
@@ -1113,8 +1092,7 @@ namespace nsSvcMHttp
             /// <returns>true:受信するときはバッファ全体を使う　/ false:設定しない　/ エラー無</returns>
             public bool RcvBufFullMode()
             {
-                bool blRet = this.m_blRcvFullMode;
-                return blRet;
+                return this.m_blRcvFullMode;
             }
 
             /// <summary>

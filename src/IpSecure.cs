@@ -272,9 +272,7 @@ namespace nsSvcMHttp
         /// <remarks>内部のArrayListをそのまま返す。</remarks>
         public ArrayList GetAcl()
         {
-            ArrayList arRslt = null;
-            arRslt = m_arIpSecInfs;
-            return arRslt;
+            return m_arIpSecInfs;
         }
 
         /// <summary>
@@ -284,9 +282,7 @@ namespace nsSvcMHttp
         /// <remarks>なにもしない</remarks>
         public int GetDefaultMode()
         {
-            int iRslt;
-            iRslt = m_nMode;
-            return iRslt;
+            return m_nMode;
         }
 
 
@@ -298,8 +294,7 @@ namespace nsSvcMHttp
         /// <remarks>仮</remarks>
         protected virtual string GetIni_SecName()
         {
-            string strRtn = null;
-            return strRtn;
+            return null;
         }
 
         
@@ -310,8 +305,7 @@ namespace nsSvcMHttp
         /// <remarks>仮</remarks>
         protected virtual string GetIni_KeyName()
         {
-            string strRtn = null;
-            return strRtn;
+            return null;
         }
 
 

@@ -257,10 +257,7 @@ namespace nsSvcMHttp
 
         public String GetCurrentLogFileName()
         {
-            String	strRet;
-
-            strRet = m_strLogFileName;
-            return strRet;
+            return m_strLogFileName;
         }
 
         private String MakeFileName()

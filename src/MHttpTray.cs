@@ -169,7 +169,6 @@ namespace nsSvcMHttp
         /// <param name="strMsg">string:表示追加したい文字</param>
         public void AddMessage(string strMsg)
         {
-            string strTmp = null;
 
             // ブレーク
             if (m_ntcIcon == null)
@@ -179,8 +178,7 @@ namespace nsSvcMHttp
             // 時間確認
             m_dteLastDisp = DateTime.Now.AddSeconds(20);
             // 追加処理
-            strTmp = m_ntcIcon.BalloonTipText + "\n" + strMsg;
-            m_ntcIcon.BalloonTipText = strTmp;
+            m_ntcIcon.BalloonTipText = m_ntcIcon.BalloonTipText + "\n" + strMsg;
             m_ntcIcon.ShowBalloonTip(10000);
         }
 
@@ -191,9 +189,7 @@ namespace nsSvcMHttp
         /// <returns>string:char*:サーバーIPの文字列コード</returns>
         public static string GetCurrentIpStr()
         {
-            string strRtn = null;
-            strRtn = m_strIp;
-            return strRtn;
+            return m_strIp;
         }
 
 

@@ -290,10 +290,8 @@ namespace nsSvcMHttp
 			Byte[] byarRetData = null ;
 			Byte[] byarBuffForTaiiou = null ;
 			String	strIp ;
-			String	strLogTemp ;
 			iRet = 0 ;
 			strLog = null ;
-			strLogTemp = null ;
 			strIp = null ;
 			byarBuffForTaiiou = null ;
 			boolRet = false ;
@@ -395,8 +393,7 @@ namespace nsSvcMHttp
 					strLog = Encoding.ASCII.GetString(m_pBuff) ;
 					if  ( strLog.Length > 1024 )
 					{
-						strLogTemp = strLog.Substring(0 ,1024);
-						strLog = strLogTemp ;
+						strLog = strLog.Substring(0 ,1024);
 					}
 					System.Console.WriteLine("" );
 					System.Console.WriteLine("*************************************" );
@@ -446,8 +443,7 @@ namespace nsSvcMHttp
 						boolRet = false ;
 						try 
 						{
-							Byte[] byarSend = byarRetData ;
-							iLoop = pHttpReq.m_s.Send ( byarSend , byarSend.Length , SocketFlags.None);
+							iLoop = pHttpReq.m_s.Send ( byarRetData , byarRetData.Length , SocketFlags.None);
 							boolRet = true ;
 						}
 						catch(Exception)
@@ -470,23 +466,20 @@ namespace nsSvcMHttp
 		{
 			byte[] byarTest = null ;
 			Boolean	boolRet ;
-			Boolean	boolRetFunc ;
 			boolRet = false ;
 			byarTest = new byte [0] ;
 			try 
 			{
-				Int32 iRet = s.Send (byarTest , 0 , SocketFlags.None ) ;
+				s.Send (byarTest , 0 , SocketFlags.None ) ;
 			}
 			catch (Exception)
 			{
 				byarTest = null ;
-				boolRetFunc = boolRet ;
-				return boolRetFunc ;
+				return boolRet ;
 			}
 			byarTest = null ;
 			boolRet = true ;
-			boolRetFunc = boolRet ;
-			return boolRetFunc ;
+			return boolRet ;
 		}
 
 		private void OutLogBadSession ( String strIp , Byte[] byarRcvErrData )
@@ -521,9 +514,7 @@ namespace nsSvcMHttp
 					if ( char.IsNumber(cWork) == true  || char.IsLetter(cWork) == true ||
 						char.IsSymbol(cWork) == true )
 					{
-						char	cwk ;
-						cwk = cWork ;
-						sHex = cwk.ToString() ;
+						sHex = cWork.ToString() ;
 					}
 					else
 					{
@@ -590,9 +581,7 @@ namespace nsSvcMHttp
 						char.IsPunctuation(cWork) == true || char.IsWhiteSpace(cWork) == true ||
 						char.IsSymbol(cWork) == true )
 					{
-						char	cwk ;
-						cwk = cWork ;
-						sHex = cwk.ToString() ;
+						sHex = cWork.ToString() ;
 					}
 					else
 					{

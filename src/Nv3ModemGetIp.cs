@@ -259,8 +259,7 @@ namespace nsSvcMHttp
             }
             if (!blBadFormat)
             {
-                var strIpNv3 = stringBuilder.ToString();
-                strIp = strIpNv3;
+                strIp = stringBuilder.ToString();
             }
 
             this.m_byarSnd = null;
@@ -275,7 +274,6 @@ namespace nsSvcMHttp
         {
             byte[] byarWk = null;
             bool blnr = false;
-            SocketException exception = null;
             if (this.m_byarRcv == null)
             {
                 this.m_byarRcv = new byte[0];
@@ -291,9 +289,8 @@ namespace nsSvcMHttp
                     byarWk = new byte[100];
                     nRcv = this.m_socket.Receive(byarWk, byarWk.Length, SocketFlags.None);
                 }
-                catch (SocketException exception2)
+                catch (SocketException exception)
                 {
-                    exception = exception2;
                     byarWk = null;
                     if (exception.SocketErrorCode != SocketError.TimedOut)
                     {
