@@ -239,7 +239,7 @@ namespace nsSvcMHttp
             String	strDateData;
 
             strDateData = null;
-            strDateData = GetFileNameDateStr();
+            strDateData = GetTimeStr();
             strDateData = strDateData + " " + strData;
             Log(strDateData);
         }
@@ -249,7 +249,7 @@ namespace nsSvcMHttp
             String	strDateData;
 
             strDateData = null;
-            strDateData = GetFileNameDateStr();
+            strDateData = GetTimeStr();
             strDateData = strDateData + " " +  strData;
 
             LogOF(nFileNum, strDateData);
@@ -306,7 +306,7 @@ namespace nsSvcMHttp
             return strCurrentPath;
         }
 
-        private String GetFileNameDateStr()
+        private String GetTimeStr()
         {
             int		nDate;
             String	strDate;

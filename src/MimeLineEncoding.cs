@@ -61,7 +61,7 @@ namespace nsSvcMHttp
 					if (strData.Substring(nNowPos+2,12)== "ISO-2022-JP?" || strData.Substring(nNowPos + 2, 12) == "iso-2022-jp?")
 					{
 						bool blIsBase64 = false;
-						bool blisISO2022JP = false;
+						bool blIsQuotedPrintable = false;
 
 						if (strData.Substring(nNowPos + 14, 2) == "b?" || strData.Substring(nNowPos + 14, 2) == "B?")
 						{
@@ -70,7 +70,7 @@ namespace nsSvcMHttp
 
 						if (strData.Substring(nNowPos + 14, 2) == "q?" || strData.Substring(nNowPos + 14, 2) == "Q?")
 						{
-							blisISO2022JP = true;
+							blIsQuotedPrintable = true;
 						}
 
 						string strAfter="";

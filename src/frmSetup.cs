@@ -1051,7 +1051,7 @@ namespace nsSvcMHttp
             const int cnTabHttp1 = 1;
             const int cnTabHttp2 = 2;
             const int cnTabMailCmd = 3;
-            const int cnTabInst2 = 4;
+            const int cnTabInst = 4;
             string strHttpUrl = null;
             string strUrl = null;
 
@@ -1071,7 +1071,7 @@ namespace nsSvcMHttp
                 case cnTabMailCmd:
                     txtDesc.Text = "";
                     break;
-                case cnTabInst2:
+                case cnTabInst:
                     txtDesc.Text = "MHTTP をインストールします。\r\nMHTTP は、 Windows サービスと呼ばれる\r\n" +
                         "常駐プログラムを管理する OS 機能に登録する\r\n事により初めて起動します。\r\n" +
                         "このためログインしていなくても MHTTP は動作します。\r\n" +
