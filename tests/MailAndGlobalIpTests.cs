@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MHttp.Tests
 {
-    // jobs 6-8, 10 and 12's start, through the service started by mono-service and the stand-ins
+    // syslog, the mail command, the global IP, the logs and -register, through the service started by mono-service and the stand-ins
     public class MailAndGlobalIpTests
     {
         private static string Stub(string strName) => Path.Combine(ServiceRun.StubsDir, strName);

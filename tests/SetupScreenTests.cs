@@ -6,7 +6,7 @@ using Xunit;
 
 namespace MHttp.Tests
 {
-    // job 11: the screen on the display from .ci/run, with the mhttp.ini of the test's output folder
+    // the setup screen on the display from .ci/run, with the mhttp.ini of the test's output folder
     public class SetupScreenTests
     {
         private static T Member<T>(object obj, string strName)

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MHttp.Tests
 {
-    // jobs 1-5, through the service started by mono-service
+    // files, the listing, uploads, CGI and access control, through the service started by mono-service
     public class WebServerTests
     {
         [Fact]
