@@ -172,7 +172,7 @@ namespace nsSvcMHttp
 				if ( m_srtAttr.ContainsKey(str) == true )
 				{
 					strData = (String)m_srtAttr[str];
-					if ( strData.IndexOf("Close") >= 0 )
+					if ( strData.IndexOf("close", StringComparison.OrdinalIgnoreCase) >= 0 )
 					{
 						blRet = true;
 					}

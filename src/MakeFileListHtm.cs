@@ -37,7 +37,7 @@ namespace nsSvcMHttp
 
 			binSrc =  Encoding.ASCII.GetBytes
 				("<html>\r\n\r\n<head>\r\n\r\n"
-				+ "<META content~\"text/html;charset=Shift_JIS\">\r\n\r\n"
+				+ "<META http-equiv=\"Content-Type\" content=\"text/html;charset=Shift_JIS\">\r\n\r\n"
 				+ "<title>mhttp result</title>\r\n\r\n"
 				+"</head>\r\n\r\n<body>\r\n\r\n");
 

@@ -166,7 +166,7 @@ namespace nsSvcMHttp
 					//	セッションを読む
 					// #################
 					httpReqTemp = (HttpRequestData)this.m_httpReqs[iCnt] ;
-					iRet = -1 ;
+					iRet = 0 ;
 					if ( httpReqTemp.m_s.Poll(1,SelectMode.SelectRead) == true )
 					{
 						if ( IsSessionAlive (httpReqTemp.m_s) == true )
@@ -174,7 +174,7 @@ namespace nsSvcMHttp
 							iRet = this.ReactOneSession(ref httpReqTemp);
 						}
 					}
-					if ( IsSessionAlive (httpReqTemp.m_s) == false )
+					if ( iRet < 0 || IsSessionAlive (httpReqTemp.m_s) == false )
 					{
 						httpReqTemp.Dispose();
 						this.m_httpReqs.RemoveAt(iCnt);
@@ -250,7 +250,7 @@ namespace nsSvcMHttp
 				iRet = this.ReactOneSession(ref httpReq);
 				if ( iRet < 0 )
 				{
-					// 失敗セッションは切断して処理を終了する。
+					// 失敗セッションと Connection: close のセッションは切断して処理を終了する。
 					// 成功セッションはm_httpReqsに入れて次回以降面倒見する。
 					httpReq.Dispose();
 					httpReq = null ;
@@ -379,11 +379,8 @@ namespace nsSvcMHttp
 							}
 							if ( dteTimeOut < DateTime.Now )
 							{
-								Array.Resize(ref this.m_pBuff , iRecieves);
-								pHttpReq.AddRcieveBuff ( ref this.m_pBuff );
-								pHttpReq.SetTimerContentsRcv();
-								iRet = iRecieves ;
-								return iRet ;
+								// 受信済みの分で解析する (残りは次回以降 m_httpReqs で受ける)
+								break ;
 							}
 						}
 						byarBuffForTaiiou = null ;
@@ -454,6 +451,9 @@ namespace nsSvcMHttp
 							return iRet ;
 						}
 						OutLogSendData(byarRetData);
+						// Connection: close なら送信後に切断する (ヘッダは ClearUsedData で消える)
+						if ( pHttpReq.IsNotKeepAlive() == true )
+							iRecieves = -1 ;
 						pHttpReq.ClearUsedData(true );
 						iRet = iRecieves ;
 					}
@@ -478,6 +478,9 @@ namespace nsSvcMHttp
 				return boolRet ;
 			}
 			byarTest = null ;
+			// 相手が閉じたソケットは、読めるのにデータが無い
+			if ( s.Poll(0, SelectMode.SelectRead) == true && s.Available == 0 )
+				return boolRet ;
 			boolRet = true ;
 			return boolRet ;
 		}
@@ -500,7 +503,6 @@ namespace nsSvcMHttp
 			sbMsg.Append("httpd : 受信エラーのため切断します。 FromIP: ");
 			sbMsg.Append(strIp);
 			sbMsg.Append("    Data: ");
-			sbMsg.Append(strIp);
 
 
 			if  ( byarRcvErrData  != null)

@@ -293,7 +293,7 @@ namespace nsSvcMHttp
 									}
 
 									wkp2 = ArrayCmp.ByteSearch(byarRcv, wkp1 + 10, 0x22);
-									if (wkp1 < 0 || wkp1 > wkp5)
+									if (wkp2 < 0 || wkp2 > wkp5)
 									{
 										bThreadMimeErr = true;
 										break;

@@ -42,9 +42,11 @@ namespace nsSvcMHttp
 			// ********** iniﾌｧｲﾙの取得 ********** //
 			// ********************************* //
 			IniInfo cIniInfo = new IniInfo();
-			cIniInfo.ReadIni(nsDef.INISND2,ref strPath);
+			bool bIni = cIniInfo.ReadIni(nsDef.INISND2,ref strPath);
 			if (cIniInfo != null)
 				cIniInfo.Dispose();
+			if (bIni == false)	// 保存先が読めなければ保存しない
+				return RetUploadErrorHtm();
 
 			strPath = strPath + Path.DirectorySeparatorChar;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using nsSvcMHttp;
@@ -31,7 +32,7 @@ namespace MHttp.Tests
             var req = Parse("GET /%E6%97%A5%E8%A8%98/a+b.htm HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n");
             Assert.Equal(HttpRequestData.REQUESTType_GET, req.RequestType);
             Assert.Equal("/日記/a+b.htm", req.GET_FileName);
-            Assert.False(req.IsNotKeepAlive());
+            Assert.True(req.IsNotKeepAlive());
             Assert.True(Parse("GET / HTTP/1.1\r\nConnection: Close\r\nAccept: text/html\r\nAccept: */*\r\n\r\n").IsNotKeepAlive());
 
             req = Parse("GET /x.cgi?a=1&b=2 HTTP/1.1\r\nHost: x\r\n\r\n");
@@ -61,6 +62,14 @@ namespace MHttp.Tests
             Assert.Equal("あ.bin", req.m_arUpLoadDatas[0].m_strFileName);
             Assert.Equal(new byte[] { 1, 2 }, req.m_arUpLoadDatas[0].m_byarFileData);
             Assert.False(req.IsContentsRecieved());
+            // a filename with no closing quote on its line is refused, not thrown on
+            byarMultipart = Sjis.GetBytes("--B1\r\nContent-Disposition: form-data; name=\"f\"; filename=\"a.txt\r\n\r\nxx\r\n--B1--\r\n");
+            var reqBad = new HttpRequestData();
+            using (var read = new ReadHttpSession())
+            {
+                Assert.False(read.ParseActionData(Sjis.GetBytes("POST /up HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=B1\r\n\r\n")
+                    .Concat(byarMultipart).ToArray(), "127.0.0.1", 5000, ref reqBad));
+            }
         }
 
         // httpSecure with its two settings given directly

@@ -29,6 +29,36 @@ namespace MHttp.Tests
                 // a file beside HttpTopDir is not served, even by the listing's ":UpDir" form of ".."
                 File.WriteAllText(Path.Combine(svc.Dir, "outside.txt"), "outside");
                 Assert.StartsWith("HTTP/1.1 404 Not Found", svc.Get("/:UpDir/outside.txt"));
+
+                // a kept-alive session closed after the request that asks for it ("close" as browsers write it)
+                string strKeep = SendPieces(svc.Port, (0, "GET /note.txt HTTP/1.1\r\nHost: localhost\r\n\r\n"),
+                    (300, "GET /note.txt HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n\r\n"));
+                Assert.Equal(2, Regex.Matches(strKeep, "HTTP/1.1 200 OK").Count);
+                // a request longer than the first read whose last piece arrives as the 200 ms receive window ends
+                string strSlow = SendPieces(svc.Port, (0, "GET /note.txt HTTP/1.1\r\nHost: localhost\r\nX-Pad: " + new string('a', 1100) + "\r\n"),
+                    (50, "X-More: 1\r\n"), (50, "X-More: 2\r\n"), (50, "X-More: 3\r\n"), (80, "Connection: close\r\n\r\n"));
+                Assert.StartsWith("HTTP/1.1 200 OK", strSlow);
+            }
+        }
+
+        // pieces of requests, each after its pause in ms, on one connection; read until the server closes it
+        private static string SendPieces(int nPort, params (int nPauseMs, string strPiece)[] pieces)
+        {
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                s.ReceiveTimeout = 5000;
+                s.Connect(IPAddress.Loopback, nPort);
+                foreach (var piece in pieces)
+                {
+                    System.Threading.Thread.Sleep(piece.nPauseMs);
+                    s.Send(Encoding.ASCII.GetBytes(piece.strPiece));
+                }
+                var ms = new MemoryStream();
+                var byarBuf = new byte[4096];
+                int n;
+                while ((n = s.Receive(byarBuf)) > 0)
+                    ms.Write(byarBuf, 0, n);
+                return Encoding.ASCII.GetString(ms.ToArray());
             }
         }
 
@@ -42,7 +72,7 @@ namespace MHttp.Tests
                 File.WriteAllText(Path.Combine(strSub, "inner.txt"), "inner file");
 
                 string strTop = svc.Get("/mhttpHP/mttp?=GetFileList");
-                Assert.Contains("charset=Shift_JIS", strTop);
+                Assert.Contains("<META http-equiv=\"Content-Type\" content=\"text/html;charset=Shift_JIS\">", strTop);
                 Assert.Contains(">Top.htm</a>", strTop);
                 Assert.Contains("name=ShowDir value=\"sub dir\"", strTop);
 
