@@ -238,6 +238,7 @@ namespace nsSvcMHttp
                 {
                     sc.Dispose();
                 }
+                AddMessage("停止 : サービスを停止できません。");
                 return;
             }
             sc.Dispose();

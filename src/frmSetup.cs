@@ -807,6 +807,8 @@ namespace nsSvcMHttp
                 cmdOK.Enabled = cnsFALSE;
                 cmdApply.Enabled = cnsFALSE;
             }
+            if (service != null)
+                service.Dispose();
         }
 
         private void timForm_Tick(System.Object sender, System.EventArgs e)
@@ -820,6 +822,7 @@ namespace nsSvcMHttp
 		{
             if (m_blModified == false)
             {
+                m_blModified = true;
                 RefreshControlStatus();
             }
 			m_blModified = true;
@@ -831,6 +834,7 @@ namespace nsSvcMHttp
 		{
             if (m_blModified == false)
             {
+                m_blModified = true;
                 RefreshControlStatus();
             }
 			m_blModified = true;
@@ -841,6 +845,7 @@ namespace nsSvcMHttp
 		{
             if (m_blModified == false)
             {
+                m_blModified = true;
                 RefreshControlStatus();
             }
 			m_blModified = true;
@@ -1308,6 +1313,8 @@ namespace nsSvcMHttp
                     MessageBox.Show("サービスの再起動に失敗しました。");
                 }
             }
+            if (service != null)
+                service.Dispose();
             m_blRestart = false;
             RefreshControlStatus();
         }
@@ -1317,11 +1324,15 @@ namespace nsSvcMHttp
         {
             try
             {
+                ServiceController serviceFound = null;
                 foreach (ServiceController service in ServiceController.GetServices())
                 {
-                    if (service.ServiceName == MHttpMain.SERVICE_NAME)
-                        return service;
+                    if (serviceFound == null && service.ServiceName == MHttpMain.SERVICE_NAME)
+                        serviceFound = service;
+                    else
+                        service.Dispose();
                 }
+                return serviceFound;
             }
             catch (Exception)
             {

@@ -72,8 +72,9 @@ namespace MHttp.Tests
                 Assert.False(Member<Button>(frm, "cmdApply").Enabled);
 
                 // OK with a port out of range: the message is closed, the screen stays and nothing is saved
+                // the first edit enables OK at once
                 Member<TextBox>(frm, "txtHttp1_Port").Text = "70000";
-                ServiceRun.WaitFor(() => { Application.DoEvents(); return Member<Button>(frm, "cmdOK").Enabled; }, "OK to be enabled");
+                Assert.True(Member<Button>(frm, "cmdOK").Enabled);
                 var timer = new Timer { Interval = 200 };
                 timer.Tick += (o, e) =>
                 {
