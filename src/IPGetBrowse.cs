@@ -47,6 +47,7 @@ namespace nsSvcMHttp
         private byte[] m_byarRcv;
         private byte[] m_byarSnd;
         private Sender m_objSender;
+        private string m_strHostName;       // Host ヘッダに載せる PRS300 のアドレス
 
         public IPGetBrowse()
         {
@@ -87,6 +88,11 @@ namespace nsSvcMHttp
             }
                 
             m_byarSnd = null;
+            if (m_objSender != null)
+            {
+                m_objSender.Dispose();
+            }
+            m_objSender = null;
         }
         #region public処理
         public bool StartBrowse()
@@ -365,6 +371,7 @@ namespace nsSvcMHttp
                 {
                 }
 
+                m_strHostName = strName;
                 m_s= this.CreateSocket(strName);         //ntt.setupをDNS引きし、socket化する
                 if (m_s == null)
                 {
@@ -396,9 +403,9 @@ namespace nsSvcMHttp
                 + "Accept-Language: ja\r\n"
                 + "Accept-Encoding: gzip, deflate\r\n"
                 + "User-Agent: Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 2.0.50727)\r\n"
-                + "Host: localhost\r\n" + "\r\n"
+                + "Host: " + m_strHostName + "\r\n"
                 +"Connection: Keep-Alive\r\n"
-                +"\r\n\r\n");
+                +"\r\n");
 
 
             bool blRet=this.m_objSender.TrySend(ref byarSnd);
@@ -422,7 +429,7 @@ namespace nsSvcMHttp
             if ( enmRecon!= enmStatus.SEND_GET_TOP )
             {
                 this.m_nError = enmError.RECONNECT_FAILED;
-                return enmStatus.POLL_WAIT;         // 300秒待つ
+                return enmStatus.POLL_WAITSTART;    // 300秒待つ (起床時刻は POLL_WAITSTART で決める)
             }
 
             return enmStatus.SEND_GET_BASE64URL;
@@ -457,9 +464,9 @@ namespace nsSvcMHttp
 
             strGet = strGet
                 +"Accept-Encoding: gzip, deflate\r\n"+"User-Agent: Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.1; SV1; .NET CLR 2.0.50727)\r\n"
-                +"Host: localhost\r\n" + "\r\n"
+                +"Host: " + m_strHostName + "\r\n"
                 +"Connection: Keep-Alive\r\n"
-                +"\r\n\r\n";
+                +"\r\n";
 
             byarBase64 =null;
 
@@ -862,7 +869,7 @@ namespace nsSvcMHttp
 
                 if (blRet == false)
                 {
-                    m_nSendState = enmSendStatus.SENDED;
+                    SendCompleteEvent(this, m_evSend);      // 同期で完了した
                 }
 
                 return true;
@@ -981,7 +988,7 @@ namespace nsSvcMHttp
             //Private変数m_nSendState参照のはずです
             public bool IsSent()
             {
-                if (this.m_nSendState == enmSendStatus.SENDING)
+                if (this.m_nSendState != enmSendStatus.SENDED)
                 {
                     return false;
                 }
@@ -1121,7 +1128,7 @@ namespace nsSvcMHttp
             /// <param name="e"></param>
             public void SendCompleteEvent(object sender, SocketAsyncEventArgs e)
             {
-                this.m_nSendState = enmSendStatus.SENDED;
+                this.m_nSendState = (e.SocketError == SocketError.Success) ? enmSendStatus.SENDED : enmSendStatus.SEND_ERR;
             }
 
             /// <summary>

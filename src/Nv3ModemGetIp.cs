@@ -82,7 +82,7 @@ namespace nsSvcMHttp
                 catch (Exception)
                 {
                     sockTry.Dispose();
-                    return null;
+                    continue;       // 次のアドレスを試す
                 }
                 if (sockTry.Connected)
                 {
@@ -124,7 +124,7 @@ namespace nsSvcMHttp
                 this.Close();
                 return strIp;
             }
-            if (!this.Rcv(9))
+            if (!this.Rcv(10))
             {
                 this.Close();
                 return strIp;
@@ -202,6 +202,7 @@ namespace nsSvcMHttp
             byarIpTitle = null;
             if (!blTitleFound)
             {
+                this.Close();
                 return strIp;
             }
             bool blBadFormat = false;

@@ -7,6 +7,7 @@ usage: nv3modem.py USER PASSWORD WAN_IP [HOST]
 """
 import socketserver
 import sys
+import time
 
 USER, PASSWORD, WAN_IP = sys.argv[1], sys.argv[2], sys.argv[3]
 HOST = sys.argv[4] if len(sys.argv) > 4 else "127.0.0.1"
@@ -22,7 +23,10 @@ class Nv3Handler(socketserver.StreamRequestHandler):
     def handle(self):
         self.send("\r\nADSL MODEM NV3 (stand-in)\r\nCopyright NTT stand-in\r\n\r\nlogin   : ")
         user = self.line()
-        self.send("\r\nPassword: ")
+        # the prompt in two writes, as a slow console sends it
+        self.send("\r\nPasswor")
+        time.sleep(0.05)
+        self.send("d: ")
         if user != USER or self.line() != PASSWORD:
             return
         self.send("\r\n### Welcome To ADSL MODEM NV3 ###\r\n\r\nNV3>")

@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Device stand-in for the PRS300 router's web page (IPGetBrowse), Python's http.server only.
 
-"/" gives a short page; "/index.cgi/info_main" with the right Basic credentials gives the
+A request whose Host is not the router's address gets 400; "/" gives a short page; "/index.cgi/info_main" with the right Basic credentials gives the
 EUC-JP status page holding the WAN IP; wrong credentials get 401. Each answer closes the
 connection. Port 80 is fixed in MHttp's code.
 usage: prs300.py USER PASSWORD WAN_IP [HOST]
@@ -27,6 +27,9 @@ class Prs300Handler(http.server.BaseHTTPRequestHandler):
             pass
 
     def do_GET(self):
+        if self.headers.get("Host") != HOST:
+            self.answer(400, b"<html><body>400</body></html>")
+            return
         if self.path == "/":
             self.answer(200, "<html><body>PRS300 (stand-in)</body></html>".encode("euc_jp"))
             return
