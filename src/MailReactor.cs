@@ -75,11 +75,6 @@ namespace nsSvcMHttp
 		/// </summary>
 		public void ExitMailReactor()
 		{
-			if(m_pMSecure != null)
-			{
-				m_pMSecure.Dispose();
-				m_pMSecure = null;
-			}
 			if(m_Thread_MailPolling != null)
 			{
 				if(m_Thread_MailPolling.IsAlive)
@@ -89,6 +84,12 @@ namespace nsSvcMHttp
 				}
 			}
 			m_Thread_MailPolling = null;
+			// ポーリングスレッドが使うので、スレッドを止めてから破棄する
+			if(m_pMSecure != null)
+			{
+				m_pMSecure.Dispose();
+				m_pMSecure = null;
+			}
 		}
 
 
@@ -310,104 +311,113 @@ namespace nsSvcMHttp
 			Exception			e = null;
 			LogP				pLogP = new LogP();
 			pMPop3 = new Pop3Manager();
-			bolReth = pMPop3.ConnectPop3();
-			if(bolReth == false)
+			try
 			{
-				return bolReth;
-			}
-			int[] iarrMailID = null;
-			bolReth = pMPop3.GetListPop3(ref iarrMailID);
-			if(bolReth == false)
-			{
-				return bolReth;
-			}
-			bolReth = pMPop3.RcvPop3(iarrMailID.Length);
-			if(bolReth == false)
-			{
-				return bolReth;
-			}
-			pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : " + 54 +": CheckOrderMailExist() 呼び出し");
-			arrDelNoList = new ArrayList();
-			int		i;
-			for(i = 0 ; i < iarrMailID.Length ; i++)
-			{
-				if(CheckOrderMailExist(pMPop3.m_arMailDatas[i]) == bolErr)
-				{
-					arrDelNoList.Add(i);
-				}
-			}
-			if(arrDelNoList.Count > 0)
-			{
-				for(i = 0 ; i < arrDelNoList.Count ; i++)
-				{
-					int		iDelNo;
-					iDelNo = (int)arrDelNoList[i];
-					if(m_pMSecure.IsPermitDomain(pMPop3.m_arMailDatas[iDelNo].m_strSender) == false)
-					{
-						string		strDel;
-						strDel = "許可されない宛先からメールコマンドが来たためフィルタしました。:" + pMPop3.m_arMailDatas[iDelNo].m_strSender;
-						m_pLogP.LogWithDate(strDel);
-						try
-						{
-							pMMTray = new MHttpTray();
-							pMMTray.AddMessage(strDel);
-							pMMTray.Dispose();
-						}
-						catch(Exception e2)
-						{
-							e = e2;
-						}
-						arrDelNoList.RemoveAt(i);
-						i--;
-					}
-				}
-			}
-			bool		bolErrHitNow;
-			bolErrHitNow = false;
-			if(arrDelNoList.Count > 0)
-			{
-				bolReth = SendIpAddrInf(pMPop3.m_arMailDatas , arrDelNoList);
+				bolReth = pMPop3.ConnectPop3();
 				if(bolReth == false)
 				{
-					m_pLogP.LogOFWithDate(0 , "MailReactor::CheckSvrMail : SendIpAddrInf 呼び出しで false を返した。");
-					bolErrHitNow = true;
+					return bolReth;
 				}
-			}
-			bolReth = false;
-			if(bolErrHitNow == false)
-			{
-				int	iDelMax = arrDelNoList.Count;
-				for(i = 0 ; i < iDelMax ; i++)
+				int[] iarrMailID = null;
+				bolReth = pMPop3.GetListPop3(ref iarrMailID);
+				if(bolReth == false)
 				{
-					int		iDelNo;
-					iDelNo = (int)arrDelNoList[i];
-					m_pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : " + 131 + ": DelMailInPop3() 呼び出し " + iDelNo);
-					bool bPop3;
-					bPop3 = pMPop3.DeletePop3(iDelNo);
-					if(bPop3 != bolErr)
+					return bolReth;
+				}
+				bolReth = pMPop3.RcvPop3(iarrMailID.Length);
+				if(bolReth == false)
+				{
+					return bolReth;
+				}
+				pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : " + 54 +": CheckOrderMailExist() 呼び出し");
+				arrDelNoList = new ArrayList();
+				int		i;
+				for(i = 0 ; i < iarrMailID.Length ; i++)
+				{
+					if(CheckOrderMailExist(pMPop3.m_arMailDatas[i]) == bolErr)
 					{
-						m_pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : DelMailInPop3 呼び出しでエラー");
-						bolErrHitNow = true;
-						break;
+						arrDelNoList.Add(i);
 					}
 				}
-			}
-			if(bolErrHitNow == bolErr)
-			{
-				pMPop3.m_s.Close();
-				pMPop3.m_s.Dispose();
-				pMPop3.m_s = null;
-				pMPop3.EraseMailData();
+				if(arrDelNoList.Count > 0)
+				{
+					for(i = 0 ; i < arrDelNoList.Count ; i++)
+					{
+						int		iDelNo;
+						iDelNo = (int)arrDelNoList[i];
+						if(m_pMSecure.IsPermitDomain(pMPop3.m_arMailDatas[iDelNo].m_strSender) == false)
+						{
+							string		strDel;
+							strDel = "許可されない宛先からメールコマンドが来たためフィルタしました。:" + pMPop3.m_arMailDatas[iDelNo].m_strSender;
+							m_pLogP.LogWithDate(strDel);
+							try
+							{
+								pMMTray = new MHttpTray();
+								pMMTray.AddMessage(strDel);
+								pMMTray.Dispose();
+							}
+							catch(Exception e2)
+							{
+								e = e2;
+							}
+							arrDelNoList.RemoveAt(i);
+							i--;
+						}
+					}
+				}
+				bool		bolErrHitNow;
+				bolErrHitNow = false;
+				if(arrDelNoList.Count > 0)
+				{
+					bolReth = SendIpAddrInf(pMPop3.m_arMailDatas , arrDelNoList);
+					if(bolReth == false)
+					{
+						m_pLogP.LogOFWithDate(0 , "MailReactor::CheckSvrMail : SendIpAddrInf 呼び出しで false を返した。");
+						bolErrHitNow = true;
+					}
+				}
+				bolReth = false;
+				if(bolErrHitNow == false)
+				{
+					int	iDelMax = arrDelNoList.Count;
+					for(i = 0 ; i < iDelMax ; i++)
+					{
+						int		iDelNo;
+						iDelNo = (int)arrDelNoList[i];
+						m_pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : " + 131 + ": DelMailInPop3() 呼び出し " + iDelNo);
+						bool bPop3;
+						bPop3 = pMPop3.DeletePop3(iDelNo);
+						if(bPop3 != bolErr)
+						{
+							m_pLogP.LogOFWithDate(0 , "MailReactor::ChkPollMSvr2 : DelMailInPop3 呼び出しでエラー");
+							bolErrHitNow = true;
+							break;
+						}
+					}
+				}
+				if(bolErrHitNow == bolErr)
+				{
+					pMPop3.m_s.Close();
+					pMPop3.m_s.Dispose();
+					pMPop3.m_s = null;
+					pMPop3.EraseMailData();
+					return bolReth;
+				}
+				bolReth = pMPop3.ExitPop3();
+				if(bolReth == false)
+				{
+					return bolReth;
+				}
+				pMPop3.Dispose();
+				bolReth = true;
 				return bolReth;
 			}
-			bolReth = pMPop3.ExitPop3();
-			if(bolReth == false)
+			finally
 			{
-				return bolReth;
+				// 途中で抜けても POP3 の接続とログを閉じる
+				pMPop3.Dispose();
+				pLogP.Dispose();
 			}
-			pMPop3.Dispose();
-			bolReth = true;
-			return bolReth;
 		}
 
 

@@ -168,7 +168,8 @@ namespace nsSvcMHttp
 			Array.Copy(binSrc2, 0, binTmp, before, binSrc2.Length);
 			binSrc2 = null;
 
-			binSrcText = Encoding.GetEncoding("iso-2022-jp").GetBytes(m_strData);
+			// 行頭の . は .. にする (ドットスタッフィング: . だけの行は本文の終わりになるため)
+			binSrcText = Encoding.GetEncoding("iso-2022-jp").GetBytes((m_strData.StartsWith(".") ? "." : "") + m_strData.Replace("\n.", "\n.."));
 
 			before = binTmp.Length;
 			Array.Resize(ref binTmp, binTmp.Length + binSrcText.Length + 7);		// メール件名には文字列の後に本文を区切るCr、Ln、Crln（改行コードが入る）と<br>
@@ -343,7 +344,18 @@ namespace nsSvcMHttp
 					break;
 				}
 				bin = new byte[1024 * 16];
-				iLen = m_s.Receive(bin, bin.Length, SocketFlags.None);
+				try
+				{
+					iLen = m_s.Receive(bin, bin.Length, SocketFlags.None);
+				}
+				catch (SocketException e)	// 受信Timeout は 2秒まで待ち直す
+				{
+					if (e.SocketErrorCode != SocketError.TimedOut)
+						throw;
+					continue;
+				}
+				if (iLen == 0)	// サーバが切断した
+					break;
 				if (binTmp == null)
 				{
 					binTmp = new byte[iLen];
@@ -357,10 +369,10 @@ namespace nsSvcMHttp
 				}
 				bin = null;
 
-				if ((binTmp[binTmp.Length-2] == 0x0d) && (binTmp[binTmp.Length-1] == 0x0a))
+				if ((binTmp.Length >= 2) && (binTmp[binTmp.Length-2] == 0x0d) && (binTmp[binTmp.Length-1] == 0x0a))
 					break;
 
-				if (binTmp[binTmp.Length-1] == 0x0a)
+				if ((binTmp.Length >= 1) && (binTmp[binTmp.Length-1] == 0x0a))
 					break;
 
 			}

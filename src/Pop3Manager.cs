@@ -416,6 +416,10 @@ namespace nsSvcMHttp
 
 			byarRcv = null;
 			int nWk2 = RcvDataInPop3(ref byarRcv,2,false);
+			if(nWk2 < 0)
+			{
+				return blRetVal;
+			}
 			sWk2 = Encoding.ASCII.GetString(byarRcv);
 			byarRcv = null;
 			sWk1 += "+OK";
@@ -640,82 +644,90 @@ namespace nsSvcMHttp
 				sWk1 = "Date: ";
 				if(MailDat.m_srtAttr.Contains(sWk1))
 				{
-					string sWk2;
-					int nWk;
-
-					sWk2 = (string)MailDat.m_srtAttr[sWk1];
-					byte[] byarWk;
-					byarWk = System.Text.Encoding.ASCII.GetBytes(sWk2);
-					nWk =5;
-					int nWMonDay;
-					nWMonDay = 0;
-					while(byarWk[nWk] != ' ')
+					// 読めない Date は m_dteDate を設定しない
+					try
 					{
-						nWMonDay *= 10;
-						nWMonDay += (byarWk[nWk] -(byte) '0');
-						nWk++;
-					}
-					nWk++;
+						string sWk2;
+						int nWk;
 
-					byte[] byarWk2;
-					byarWk2 = new byte[3];
-					System.Array.Copy(byarWk,nWk,byarWk2,0,3);
-					string swkMonthName;
-					swkMonthName = System.Text.Encoding.ASCII.GetString(byarWk2);
-					swkMonthName = swkMonthName.ToLower();
-					string [] sarMon = {"jan","feb","mar","apr","may",
-						                   "jun","jul","aug","sep","oct",
-										   "nov","dec"};
-					for(nWk4 = 1; nWk4<=12; nWk4++)
-					{
-						if(swkMonthName == sarMon[nWk4-1])
+						sWk2 = (string)MailDat.m_srtAttr[sWk1];
+						byte[] byarWk;
+						byarWk = System.Text.Encoding.ASCII.GetBytes(sWk2);
+						nWk = (sWk2.IndexOf(',') >= 0) ? sWk2.IndexOf(',') + 2 : 0;	// 曜日 ("Tue, ") は省略できる
+						int nWMonDay;
+						nWMonDay = 0;
+						while(byarWk[nWk] != ' ')
 						{
-							nWk3 = nWk4;
-							break;
+							nWMonDay *= 10;
+							nWMonDay += (byarWk[nWk] -(byte) '0');
+							nWk++;
 						}
-					}
-					sarMon = null;
-					byarWk2 = null;
-					sarMon = null; // デバッグ用グレー対策
-					nWk += 4;
-					int nWYear;
-					nWYear = 0;
-					while(byarWk[nWk] != ' ')
-					{
-						nWYear *= 10;
-						nWYear += (byarWk[nWk] -(byte) '0');
 						nWk++;
-					}
-					nWk++;
-					int nWHour;
-					nWHour = 0;
-					while(byarWk[nWk] != ':')
-					{
-						nWHour *= 10;
-						nWHour += (byarWk[nWk] - (byte)'0');
+
+						byte[] byarWk2;
+						byarWk2 = new byte[3];
+						System.Array.Copy(byarWk,nWk,byarWk2,0,3);
+						string swkMonthName;
+						swkMonthName = System.Text.Encoding.ASCII.GetString(byarWk2);
+						swkMonthName = swkMonthName.ToLower();
+						nWk3 = 0;
+						string [] sarMon = {"jan","feb","mar","apr","may",
+							                   "jun","jul","aug","sep","oct",
+											   "nov","dec"};
+						for(nWk4 = 1; nWk4<=12; nWk4++)
+						{
+							if(swkMonthName == sarMon[nWk4-1])
+							{
+								nWk3 = nWk4;
+								break;
+							}
+						}
+						sarMon = null;
+						byarWk2 = null;
+						sarMon = null; // デバッグ用グレー対策
+						nWk += 4;
+						int nWYear;
+						nWYear = 0;
+						while(byarWk[nWk] != ' ')
+						{
+							nWYear *= 10;
+							nWYear += (byarWk[nWk] -(byte) '0');
+							nWk++;
+						}
 						nWk++;
-					}
-					nWk++;
-					int nWMin;
-					nWMin = 0;
-					while(byarWk[nWk] != ':')
-					{
-						nWMin *= 10;
-						nWMin += (byarWk[nWk] - (byte)'0');
+						int nWHour;
+						nWHour = 0;
+						while(byarWk[nWk] != ':')
+						{
+							nWHour *= 10;
+							nWHour += (byarWk[nWk] - (byte)'0');
+							nWk++;
+						}
 						nWk++;
-					}
-					nWk++;
-					int nWSec;
-					nWSec = 0;
-					while(byarWk[nWk] != ' ')
-					{
-						nWSec *= 10;
-						nWSec += (byarWk[nWk] - (byte)'0');
+						int nWMin;
+						nWMin = 0;
+						while(byarWk[nWk] != ':')
+						{
+							nWMin *= 10;
+							nWMin += (byarWk[nWk] - (byte)'0');
+							nWk++;
+						}
 						nWk++;
+						int nWSec;
+						nWSec = 0;
+						while(byarWk[nWk] != ' ')
+						{
+							nWSec *= 10;
+							nWSec += (byarWk[nWk] - (byte)'0');
+							nWk++;
+						}
+						nWk++;
+						dWk1 = new System.DateTime(nWYear,nWk3,nWMonDay,nWHour,nWMin,nWSec);
+						MailDat.m_dteDate = dWk1;
 					}
-					nWk++;
-					dWk1 = new System.DateTime(nWYear,nWk3,nWMonDay,nWHour,nWMin,nWSec);
-					MailDat.m_dteDate = dWk1;
+					catch(System.Exception)
+					{
+					}
 				}
 				sWk1 = "Content-Type: ";
 				if(MailDat.m_srtAttr.Contains(sWk1) == true)
@@ -754,6 +766,8 @@ namespace nsSvcMHttp
 							MailDat.m_strData = System.Text.Encoding.GetEncoding(sWk3).GetString(byarWk);
 							byarWk = null;
 						} catch(System.Exception eWk1){
+							using(LogP elogp = new LogP())
+								elogp.LogWithDate("Pop3Manager::FormatMailDataCages : 本文の charset " + sWk3 + " を読めません : " + eWk1.Message);
 						}
 					}
 				} else {
@@ -1115,6 +1129,12 @@ namespace nsSvcMHttp
 						}
 						m_arMailDatas[nMsgNo].m_srtAttr.Add(sWk7,sWk9);
 						nLineCnt = nNewLineWk+1;
+						if(nLineCnt + 2 >= byarWk3.Length)
+						{
+							elogp.LogOFWithDate(0,"Pop3Manager::RcvRawMailInPop3 :+属性読み取り直後にデータ不足でエラー(リトライ)");
+							blRecvOK = true;
+							break;
+						}
 						if(byarWk3[nLineCnt] == '\r')
 						{
 							nLineCnt++;

@@ -11,13 +11,13 @@ namespace MHttp.Tests
     {
         private static string Stub(string strName) => Path.Combine(ServiceRun.StubsDir, strName);
 
-        // the POP3 stand-in on a mailbox folder and aiosmtpd keeping what it gets in a Maildir
+        // the POP3 stand-in on a mailbox folder (the command mail's Date has no weekday) and aiosmtpd keeping what it gets in a Maildir
         private static void WithMailPeers(System.Action<string, string, string[]> fnRun, params string[] settings)
         {
             string strDir = ServiceRun.NewTempDir();
             string strBox = Directory.CreateDirectory(Path.Combine(strDir, "box")).FullName;
             string strSent = Path.Combine(strDir, "sent");
-            File.WriteAllText(Path.Combine(strBox, "1.eml"), "From: a@allowed.example\r\nSubject: URLcome\r\n\r\nplease\r\n");
+            File.WriteAllText(Path.Combine(strBox, "1.eml"), "From: a@allowed.example\r\nDate: 10 Dec 2026 10:00:00 +0900\r\nSubject: URLcome\r\n\r\nplease\r\n");
             File.WriteAllText(Path.Combine(strBox, "2.eml"), "From: b@other.example\r\nSubject: URLcome\r\n\r\nplease\r\n");
             int nPop3 = ServiceRun.FreePort(), nSmtp = ServiceRun.FreePort();
             using (new Peer(nPop3, Stub("pop3d.py") + " " + nPop3 + " mhttp secret " + strBox))
