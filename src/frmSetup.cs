@@ -825,7 +825,6 @@ namespace nsSvcMHttp
                 m_blModified = true;
                 RefreshControlStatus();
             }
-			m_blModified = true;
 		
 		}
 		
@@ -837,7 +836,6 @@ namespace nsSvcMHttp
                 m_blModified = true;
                 RefreshControlStatus();
             }
-			m_blModified = true;
 		}
 		
 		
@@ -848,7 +846,6 @@ namespace nsSvcMHttp
                 m_blModified = true;
                 RefreshControlStatus();
             }
-			m_blModified = true;
 		}
 
 		private bool ChkInputData()

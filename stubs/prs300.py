@@ -1,9 +1,10 @@
 #!/usr/bin/env python3
 """Device stand-in for the PRS300 router's web page (IPGetBrowse), Python's http.server only.
 
-A request whose Host is not the router's address gets 400; "/" gives a short page; "/index.cgi/info_main" with the right Basic credentials gives the
-EUC-JP status page holding the WAN IP; wrong credentials get 401. Each answer closes the
-connection. Port 80 is fixed in MHttp's code.
+A request whose Host is not the router's address gets 400; "/" gives a short page;
+"/index.cgi/info_main" with the right Basic credentials gives the EUC-JP status page holding
+the WAN IP; wrong credentials get 401. Each answer closes the connection. Port 80 is fixed in
+MHttp's code.
 usage: prs300.py USER PASSWORD WAN_IP [HOST]
 """
 import base64

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using nsSvcMHttp;
@@ -63,12 +62,11 @@ namespace MHttp.Tests
             Assert.Equal(new byte[] { 1, 2 }, req.m_arUpLoadDatas[0].m_byarFileData);
             Assert.False(req.IsContentsRecieved());
             // a filename with no closing quote on its line is refused, not thrown on
-            byarMultipart = Sjis.GetBytes("--B1\r\nContent-Disposition: form-data; name=\"f\"; filename=\"a.txt\r\n\r\nxx\r\n--B1--\r\n");
             var reqBad = new HttpRequestData();
             using (var read = new ReadHttpSession())
             {
-                Assert.False(read.ParseActionData(Sjis.GetBytes("POST /up HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=B1\r\n\r\n")
-                    .Concat(byarMultipart).ToArray(), "127.0.0.1", 5000, ref reqBad));
+                Assert.False(read.ParseActionData(Sjis.GetBytes("POST /up HTTP/1.1\r\nContent-Type: multipart/form-data; boundary=B1\r\n\r\n"
+                    + "--B1\r\nContent-Disposition: form-data; name=\"f\"; filename=\"a.txt\r\n\r\nxx\r\n--B1--\r\n"), "127.0.0.1", 5000, ref reqBad));
             }
         }
 
